@@ -1,0 +1,324 @@
+using Microsoft.Win32;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+
+namespace ExplorerColumns;
+
+internal sealed partial class ModernController
+{
+    private static readonly string[] imageExtensions = [".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff", ".ico"];
+    private static readonly string[] textExtensions = [".txt", ".md", ".csv", ".json", ".xml", ".log", ".ini", ".yaml", ".yml", ".cs", ".py", ".js", ".css", ".html", ".ps1"];
+    private static readonly string[] officeExtensions = [".docx", ".docm", ".dotx", ".xlsx", ".xlsm", ".xltx", ".pptx", ".pptm", ".ppsx"];
+    private static readonly string[] iconKeys = ["folder", "work", "desktop", "downloads", "documents", "pictures", "music", "videos", "archive", "cloud", "star", "blue", "green", "purple", "drive", "disc", "network"];
+    private static readonly string[] iconNames = ["文件夹", "工作", "桌面", "下载", "文档", "图片", "音乐", "视频", "归档", "云盘", "收藏", "蓝色文件夹", "绿色文件夹", "紫色文件夹", "磁盘", "光驱", "网络"];
+    private static readonly string[] viewNames = ["分栏视图", "列表", "详细信息", "大图标"];
+    private static readonly string[] sortNames = ["名称", "修改时间", "大小", "类型", "创建时间"];
+
+    /// <summary>
+    /// A path naming an existing file opens its folder in a new tab and then selects the file. A
+    /// null path or any other path is handed to NewTab as it is.
+    /// </summary>
+    private async Task Navigate(string? path)
+    {
+        TogglePreview(previewShown);
+        if (path is null || !File.Exists(path))
+        {
+            await NewTab(path);
+            return;
+        }
+        await NewTab(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        SelectPath(Path.GetFullPath(path));
+    }
+
+    private async Task NewTab(string? path)
+    {
+        // While busy, no tab is created at all, so callers get no new tab and no error.
+        if (busy) return;
+        var t = new BrowserTab { ViewMode = defaultViewMode };
+        BindFileSelection(t);
+        t.Scroll.SizeChanged += (_, _) => ApplyViewLayout(t);
+        tabs.Add(t);
+        Switch(t);
+        await Go(t, path, false);
+    }
+
+    private async Task Go(BrowserTab t, string? p, bool r)
+    {
+        if (t is null || t.Closed || busy) return;
+        if (p is not null)
+        {
+            p = Path.GetFullPath(p);
+            if (!Directory.Exists(p)) throw new DirectoryNotFoundException("文件夹不存在或暂时无法访问：\n" + p);
+        }
+        // r controls whether the tab's current location is recorded in history before moving.
+        if (r) Remember(t);
+        await Restore(t, new Location { Root = p, Current = p });
+    }
+
+    private async Task Restore(BrowserTab t, Location l)
+    {
+        // Each rebuild takes a new version number. Any older Restore still awaiting AddColumn sees
+        // the mismatch and stops, so only the latest rebuild adds columns.
+        var v = ++t.Version;
+        t.Rebuilding = true;
+        t.Clear(0);
+        t.Root = l.Root;
+        t.Current = l.Current;
+        t.Query = "";
+        try
+        {
+            // A null root means the home page, which has no columns to rebuild.
+            if (l.Root is null)
+            {
+                t.Page = HomePage();
+                if (ReferenceEquals(active, t)) Switch(t);
+                return;
+            }
+            t.Page = t.Scroll;
+            if (ReferenceEquals(active, t)) Switch(t);
+            var next = l.Root;
+            while (next is not null)
+            {
+                var col = await AddColumn(t, next);
+                if (t.Version != v || t.Closed) return;
+                string? need = null;
+                // The loop walks from the root down to the current folder, one column per folder.
+                // For example, with next "C:\A" and Current "C:\A\B\C", rest is "B\C" and need
+                // becomes "C:\A\B".
+                if (!Same(next, l.Current) && l.Current.StartsWith(next.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                {
+                    var rest = l.Current.Substring(next.TrimEnd('\\').Length + 1);
+                    need = Path.Combine(next, rest.Split('\\')[0]);
+                }
+                // need is null only in the column for Current itself. There the saved Selection is
+                // selected instead of the next path segment.
+                var row = col.All.FirstOrDefault(r => Same(r.Item.Path, need ?? l.Selection));
+                if (row is not null)
+                {
+                    col.List.SelectedItem = row;
+                    col.List.ScrollIntoView(row);
+                    t.ActiveColumn = col;
+                }
+                next = need;
+            }
+        }
+        finally
+        {
+            // Only the rebuild that still owns the version clears Rebuilding and resets scrolling.
+            // A superseded one leaves the tab to the newer rebuild.
+            if (t.Version == v)
+            {
+                t.Rebuilding = false;
+                if (ReferenceEquals(active, t)) UpdateChrome();
+                // Column view scrolls to the deepest column on the right. Other views start at the
+                // left.
+                if (t.ViewMode == 0) t.Scroll.ScrollToRightEnd();
+                else t.Scroll.ScrollToLeftEnd();
+            }
+        }
+        if (t.Version == v && ReferenceEquals(active, t)) await Preview(Selected());
+    }
+
+    private void List(object s, MouseButtonEventArgs e)
+    {
+        if (Ancestor<ListBoxItem>(e.OriginalSource as DependencyObject) is not null) Guard(OpenSelected);
+    }
+
+    private FileRow Row(Entry e) => new FileRow { Item = e, Icon = Icon(e) };
+
+    /// <summary>
+    /// True only when the library returns an icon and that icon is frozen.
+    /// </summary>
+    private bool IconFrozen(string k) => LibraryIcon(k) is not null && LibraryIcon(k).IsFrozen;
+
+    private string PlaceIcon(KeyValuePair<string, string> p) => DefaultPlaceIcon(p.Value);
+
+    private bool SameIcon(string path)
+    {
+        var sidebarButton = NavigationButtons(this.C<StackPanel>("Sidebar")).First(b => Same(b.Tag as string, path));
+        var pinButton = HomePinButtons(active).First(b => Same(b.Tag as string, path));
+        // This compares the image source instances, not their pixels. It is true only when the
+        // sidebar and the home pin share one object. First throws if either button is missing.
+        return ReferenceEquals(
+            ((Grid)sidebarButton.Content).Children.OfType<Image>().Single().Source,
+            ((StackPanel)pinButton.Content).Children.OfType<Image>().Single().Source);
+    }
+
+    /// <summary>
+    /// This is async void, so it is the point where background work ends. Cancellation is silently
+    /// ignored and any other exception is shown through Error.
+    /// </summary>
+    private async void Run(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
+        {
+            Error(ex);
+        }
+    }
+
+    private async Task<ModernColumn> AddColumn(BrowserTab t, string path)
+    {
+        // The width never drops below 180. For example, a viewport of 150 still gives a panel of
+        // 180.
+        var panelWidth = Math.Max(180, t.Scroll.ViewportWidth - 2);
+        var col = new ModernColumn(panelWidth);
+        // The default width is clamped into 180 to (panel − 24). For example, with a default of
+        // 400 and a panel of 300, the width is 276.
+        col.ColumnWidth = Math.Max(180, Math.Min(panelWidth - 24, defaultColumnWidth));
+        col.SplitterThumb.DragDelta += (_, e) =>
+        {
+            col.ColumnWidth = Math.Max(180, Math.Min(520, col.ColumnWidth + e.HorizontalChange));
+            ApplyViewLayout(t);
+        };
+        // Selection changes made by Restore or under suppress do not trigger Select. This keeps a
+        // rebuild from opening columns of its own.
+        col.List.SelectionChanged += (_, _) => { if (!t.Rebuilding && !suppress && ReferenceEquals(active, t)) Run(() => Select(t, col, true)); };
+        col.List.PreviewMouseDown += (_, e) =>
+        {
+            // Pressing an unselected item drops any multi-selection first. suppress keeps these
+            // two intermediate changes from each running Select.
+            if (Ancestor<ListBoxItem>(e.OriginalSource as DependencyObject) is { IsSelected: false } item)
+            {
+                suppress = true;
+                col.List.SelectedItems.Clear();
+                item.IsSelected = true;
+                suppress = false;
+            }
+            t.ActiveColumn = col;
+            UpdateActions();
+        };
+        col.List.GotKeyboardFocus += (_, _) => { if (!ReferenceEquals(t.ActiveColumn, col)) { t.ActiveColumn = col; UpdateActions(); } };
+        var token = new CancellationToken();
+        var list = await Task.Run(() => Files.Read(path, hidden, token), token);
+        var all = list.Select(Row).ToList();
+        col.All.Clear();
+        foreach (var r in all) col.All.Add(r);
+        all.ForEach(ApplyCache);
+        t.Columns.Add(col);
+        ApplyViewLayout(t);
+        Run(() => Thumbnails(col));
+        return col;
+    }
+
+    private async Task MoveHistory(bool forward)
+    {
+        if (active is null || busy) return;
+        var t = active;
+        var hist = forward ? t.Forward : t.Back;
+        var redo = forward ? t.Back : t.Forward;
+        if (hist.Count == 0) return;
+        // Peek comes before Pop, so a missing root throws with both stacks unchanged.
+        var to = hist.Peek();
+        if (to.Root is not null && !Directory.Exists(to.Root)) throw new DirectoryNotFoundException("历史位置已不存在。");
+        // The current location goes onto the opposite stack, so the move can be undone in the
+        // other direction.
+        redo.Push(Snapshot(t));
+        hist.Pop();
+        await Restore(t, to);
+    }
+
+    private async Task Refresh()
+    {
+        if (active is null || busy) return;
+        var t = active;
+        var now = Snapshot(t);
+        if (now.Current is not null && !Directory.Exists(now.Current))
+        {
+            // This climbs to the nearest ancestor that still exists. If none remains, Go receives
+            // null and shows the home page.
+            var p = Directory.GetParent(now.Current);
+            while (p is not null && !p.Exists) p = p.Parent;
+            await Go(t, p?.FullName, false);
+        }
+        else await Restore(t, now);
+    }
+
+    internal async Task VerifySelection(string output)
+    {
+        // The check is polled up to 30 times, 120 ms apart. On the first exception it reports the
+        // error and stops.
+        for (int i = 0; i < 30; i++)
+        {
+            try
+            {
+                if (ActualSelection().Contains(Path.GetFileNameWithoutExtension(Path.GetFileName(output))))
+                {
+                    Log("默认选中验证：系统分析已自动选中新项目。");
+                    return;
+                }
+                if (active is { } tab)
+                {
+                    // Bumping Version makes any Restore in flight on this tab treat itself as
+                    // superseded before Select runs.
+                    tab.Version++;
+                    await Select(tab, null, false);
+                }
+                else
+                {
+                    var c = ActualSelection().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    var n = Path.GetFileNameWithoutExtension(Path.GetFileName(output));
+                    foreach (var candidate in tabs)
+                    {
+                        foreach (var col in candidate.Columns)
+                        {
+                            var r = col.All.FirstOrDefault(x => c.Contains(x.Item.Name) || Same(x.Item.Name, n));
+                            if (r is null || !ReferenceEquals(candidate, active) && !Same(candidate.Query, n)) continue;
+                            suppress = true;
+                            col.List.SelectedItem = r;
+                            col.List.ScrollIntoView(r);
+                            suppress = false;
+                            var t = candidate;
+                            while (ReferenceEquals(t.ActiveColumn, col) && tabs.Count > 0 && !ReferenceEquals(t.Columns[t.Columns.Count - 1], col)) t.Columns[t.Columns.Count - 1].Cancel();
+                            await AddColumn(t, Path.Combine(col.Folder!, r.Item.Name));
+                            await Select(t, col, false);
+                            UpdateActions();
+                            Log("默认选中验证：系统分析已自动选中新项目。");
+                            return;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex) { Error(ex); return; }
+            await Task.Delay(120);
+        }
+        Log("默认选中验证：五秒内仍未检测到新项目，未强制改变当前选择。");
+    }
+
+    internal async Task VerifyDragDrop(string output)
+    {
+        string target = Path.GetDirectoryName(output)!;
+        for (int i = 0; i < 30; i++)
+        {
+            try
+            {
+                if (sidebarItems.Any(x => Same(x.Path, target)))
+                {
+                    Log("侧边栏拖拽验证：系统已接收拖入文件夹。");
+                    return;
+                }
+                var closed = !(active?.Closed == false);
+                if (!closed || await DropFolder(target, target))
+                {
+                    Log("侧边栏拖拽验证：系统已接收拖入文件夹。");
+                    return;
+                }
+            }
+            catch (Exception ex) { Error(ex); return; }
+            await Task.Delay(120);
+        }
+        Log("侧边栏拖拽验证：五秒仍未接收拖入文件夹。");
+    }
+}
