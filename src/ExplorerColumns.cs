@@ -1,5 +1,20 @@
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Documents; using System.Windows.Input;
 namespace ExplorerColumns{sealed partial class ModernController{
+/// <summary>
+/// Box selection over a tab's columns, also from the empty area right of the last column: it starts
+/// past the drag threshold, Ctrl or Shift add to the selection, and the list scrolls near its edges.
+/// </summary>
+private sealed partial class er{
+readonly ModernController apm;readonly BrowserTab tab;
+ModernColumn column;ScrollViewer scroll;AdornerLayer layer;SelectionRectangle rectangle;
+readonly System.Windows.Threading.DispatcherTimer timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(45)};
+HashSet<FileRow>initial=new HashSet<FileRow>();readonly Dictionary<FileRow,Rect>bounds=new Dictionary<FileRow,Rect>();
+Point anchor,origin;bool started,ending,additive;
+readonly Action<bool>finish;readonly Action update;
+internal er(ModernController apm,BrowserTab tab){this.apm=apm;this.tab=tab;finish=EndSelection;update=UpdateSelection;
+tab.Scroll.PreviewMouseLeftButtonDown+=OnMouseDown;tab.Scroll.PreviewMouseMove+=OnMouseMove;tab.Scroll.PreviewMouseLeftButtonUp+=OnMouseUp;tab.Scroll.PreviewKeyDown+=OnKeyDown;
+tab.Scroll.LostMouseCapture+=OnLostCapture;tab.Scroll.Unloaded+=OnUnloaded;timer.Tick+=OnTick;}
+}
 private sealed partial class er{
 /// <summary>
 /// The ending flag stops re-entry, since releasing mouse capture raises LostMouseCapture, which
@@ -52,7 +67,7 @@ public void OnTick(object sender,EventArgs e){if(column==null)return;if(Mouse.Le
 // realizes the new rows before update measures them.
 if(started&&scroll!=null){Point p=Mouse.GetPosition(column.List);if(p.Y<24d)scroll.ScrollToVerticalOffset(scroll.VerticalOffset-20d);else if(p.Y>column.List.ActualHeight-24d)scroll.ScrollToVerticalOffset(scroll.VerticalOffset+20d);column.List.UpdateLayout();}update();}
 }
-async Task RunSelectionTest(string output){
+internal async Task VerifySelection(string output){
 Directory.CreateDirectory(output);string source=Path.Combine(output,"fixture-"+Guid.NewGuid().ToString("N")),manual=Path.Combine(source,"01_文件夹");Directory.CreateDirectory(source);Directory.CreateDirectory(manual);for(int i=0;i<120;i++)File.WriteAllText(Path.Combine(source,"文件"+i.ToString("D3")+".txt"),"selection fixture");var log=new List<string>();
 Action<bool,string>pass=(ok,name)=>{if(!ok)throw new Exception("FAIL: "+name);log.Add("PASS: "+name);File.WriteAllLines(Path.Combine(output,"selection-result.txt"),log);};await Start(source);
 // Each view mode expects 121 selected entries: 120 files plus the one folder.

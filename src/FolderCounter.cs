@@ -13,6 +13,8 @@ namespace ExplorerColumns {
 /// <summary>属性面板用到的即时统计结果。</summary>
 internal sealed class FolderTotals {
   internal long Files, Folders, Bytes, Unreadable, Links;
+  /// <summary>How often, in milliseconds, FolderCounter.Read reports progress while it counts.</summary>
+  internal const int IntervalMs = 350;
   /// <summary>
   /// Progress callbacks get this shallow snapshot, so they never see counters that are still
   /// changing.
@@ -26,7 +28,7 @@ internal sealed class FolderTotals {
 
 /// <summary>深度优先读取器；链接不会被跟随。</summary>
 internal static class FolderCounter {
-  internal static FolderTotals Read(string path, System.Threading.CancellationToken token, Action<FolderTotals> progress) {
+  internal static FolderTotals Read(string path, System.Threading.CancellationToken token, Action<FolderTotals> progress=null) {
     var totals=new FolderTotals();
     // An explicit stack replaces recursion, so deep trees cannot overflow the call stack.
     var stack=new Stack<string>(); stack.Push(path);

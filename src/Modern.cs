@@ -134,6 +134,32 @@ namespace ExplorerColumns
             // Closing the window ends app.Run, so the process exits after this self-test.
             W.Close();
         }
+
+        /// <summary>
+        /// The drag-and-drop self-test's fixture: the output folder, the folder it drags from, and
+        /// the checks passed so far.
+        /// </summary>
+        private sealed class DragDropFixture
+        {
+            internal string output, source;
+            internal List<string> log;
+
+            /// <summary>
+            /// Throws at the first failed check; each passed one is rewritten to
+            /// drag-drop-result.txt in output, so a failure leaves the passes before it on disk.
+            /// </summary>
+            internal void Check(bool ok, string name)
+            {
+                if (!ok) throw new Exception("FAIL: " + name);
+                log.Add("PASS: " + name);
+                File.WriteAllLines(Path.Combine(output, "drag-drop-result.txt"), log);
+            }
+
+            internal bool IsSourceFolder(FileRow row)
+            {
+                return Same(row.Item.Path, source);
+            }
+        }
     }
 
     internal static class ModernProgram

@@ -26,7 +26,7 @@ namespace ExplorerColumns
 {
     internal sealed partial class ModernController
     {
-        async Task VerifyPinnedAccess(string output)
+        internal async Task VerifyPins(string output)
         {
             Directory.CreateDirectory(output); var results = new List<string>();
             Action<bool, string> check = (condition, text) => { if (!condition) throw new InvalidOperationException(text); results.Add("PASS " + text); };
@@ -96,7 +96,7 @@ namespace ExplorerColumns
             // The short delay gives the context menu time to open before its items are read.
             cardMenuButton.ContextMenu.IsOpen = true; await Task.Delay(80);
             check(cardMenuButton.ContextMenu.Items.OfType<MenuItem>().Any(i => i.Header.ToString().Contains("取消固定")) && cardMenuButton.ContextMenu.Items.OfType<MenuItem>().Any(i => i.Header.ToString() == "上移"), "pin context menu exposes management actions");
-            cardMenuButton.ContextMenu.IsOpen = false; cardMenuButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            cardMenuButton.ContextMenu.IsOpen = false; cardMenuButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // Navigation is asynchronous, so this polls up to 100 times at 20 ms, about two
             // seconds, before the check.
             for (int i = 0; i < 100 && !Same(active.Current, two); i++) await Task.Delay(20);

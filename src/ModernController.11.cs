@@ -22,7 +22,7 @@ namespace ExplorerColumns
         /// Launch self-test. It checks that the app starts on home with the right title and icons,
         /// saves a screenshot, writes the result file, and throws on the first mismatch.
         /// </summary>
-        private async Task Demo(string output)
+        internal async Task VerifyBranding(string output)
         {
             Directory.CreateDirectory(output);
             await Start(null);
@@ -65,7 +65,7 @@ namespace ExplorerColumns
         /// Self-test for the address bar. Each passed check rewrites address-result.txt, so after a
         /// failure the file still lists every step that passed before it.
         /// </summary>
-        private async Task AddressDemo(string output)
+        internal async Task VerifyAddress(string output)
         {
             Directory.CreateDirectory(output);
             string space = Path.Combine(output, "地址 测试"), nested = Path.Combine(space, "子文件夹");
@@ -124,7 +124,7 @@ namespace ExplorerColumns
             check(edit.Visibility == Visibility.Collapsed && Same(active.Current, space), "Escape cancels draft");
 
             var current = C<StackPanel>("Breadcrumbs").Children.OfType<Button>().Last();
-            current.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            current.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             check(edit.Visibility == Visibility.Visible && edit.Text == space, "current breadcrumb opens editable path");
 
             // The current tab is kept so the test can return to it. Its unsubmitted draft must not

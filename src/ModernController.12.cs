@@ -13,7 +13,7 @@ using System.Windows.Media.Imaging;
 
 namespace ExplorerColumns {
   internal sealed partial class ModernController {
-    async Task VerifyPlaceIcons(string output) {
+    internal async Task VerifyPlaceIcons(string output) {
       Directory.CreateDirectory(output);
       // Settings and imported icons are redirected into the output folder, so the run writes its
       // own icon files there.
@@ -27,10 +27,10 @@ namespace ExplorerColumns {
       }; await Start(null);
       assert.Invoke(iconKeys.All(key => LibraryIcon(key) != null), "all 17 vector library icons load and scale");
       assert.Invoke(places.Select(y => DefaultPlaceIcon(y.Value)).Distinct().Count() == 7, "seven known folders have distinct default icons");
-      // A place counts as synchronized only if its sidebar button does not point at the page
-      // itself and both the button image and the home page's HomePinIconImage are the very same
-      // ImageSource instance that PlaceIcon returns; equal pixels in separate objects fail.
-      Func<string, bool> synchronized = path => !object.ReferenceEquals(ModernController.NavigationButtons(C<StackPanel>("Sidebar")).First(button => PanelWithinPath(((Page)button.Tag!).Tag, path)), PageFor(path)) && object.ReferenceEquals(((Image)ModernController.NavigationButtons(C<StackPanel>("Sidebar")).First(button => PanelWithinPath(((Page)button.Tag!).Tag, path)).Content!).Source, PlaceIcon(path)) && object.ReferenceEquals(((Image)PageFor(path).FindName("HomePinIconImage")).Source, PlaceIcon(path));
+      // A place counts as synchronized only if its sidebar button (tagged with its path) and its
+      // home card show the very same ImageSource instance that PlaceIcon returns; equal pixels in
+      // separate objects fail.
+      Func<string, bool> synchronized = path => SameIcon(path) && object.ReferenceEquals(((Grid)ModernController.NavigationButtons(C<StackPanel>("Sidebar")).First(button => Same(button.Tag as string, path)).Content!).Children.OfType<Image>().Single().Source, PlaceIcon(path));
       assert.Invoke(places.All(place => synchronized(place.Value)), "sidebar and home share exact image sources");
       var pin = places[0]; string pinPath = pin.Value; SetPlaceIcon(pinPath, "purple");
       assert.Invoke(synchronized(pinPath) && PlaceIconKey(pinPath) == "purple", "changing a pin updates both surfaces");
@@ -44,7 +44,7 @@ namespace ExplorerColumns {
       assert.Invoke(!object.ReferenceEquals(replacedHome, tab.Page) && synchronized(pinPath), "icon changes refresh all home tabs");
       string root = Path.GetPathRoot(pinPath)!;
       SetPlaceIcon(root, "network");
-      Button drive = ModernController.NavigationButtons(C<StackPanel>("Sidebar")).First(button => PathsEqual(((Page)button.Tag!).Tag, root));
+      Button drive = ModernController.NavigationButtons(C<StackPanel>("Sidebar")).First(button => Same(button.Tag as string, root));
       assert.Invoke(object.ReferenceEquals(((Grid)drive.Content).Children.OfType<Image>().Single().Source, PlaceIcon(root)), "drives use shared customized icons");
       string import = System.IO.Path.Combine(output, "import-fixture.png");
       // A 1x1 Bgra32 pixel with stride 4 (one pixel times four bytes) is enough to give the
@@ -67,7 +67,7 @@ namespace ExplorerColumns {
       await Capture(System.IO.Path.Combine(output, "unified-home.png")); W.Close();
     }
 
-    async Task StartMenuTest(string output) {
+    internal async Task VerifyMenuTheme(string output) {
       Directory.CreateDirectory(output);
       await Start(null);
       var log = new List<string>(); var menu = Menu(C<Button>("SettingsButton"));

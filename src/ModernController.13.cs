@@ -38,7 +38,7 @@ namespace ExplorerColumns
         /// Self-check of the view modes against a throwaway fixture folder; every result goes into
         /// the log as a PASS or FAIL line, so one failed check never stops the run.
         /// </summary>
-        private async Task RunViewChecks(string output)
+        internal async Task VerifyViews(string output)
         {
             Directory.CreateDirectory(output);
             // The random eight-character suffix gives each run a fresh fixture folder, so files
@@ -122,7 +122,7 @@ namespace ExplorerColumns
             for (int i = 0; i < 100 && (tab.Rebuilding || !Same(tab.Current, folder)); i++)
                 await Task.Delay(20);
             check(Same(tab.Current, folder) && tab.Columns.Count == 1, "open folder navigates in flat view");
-            await History(false);
+            await MoveHistory(false);
             check(Same(tab.Current, root) && tab.ViewMode == 2, "back navigation retains view mode");
             SetViewMode(0);
             column = tab.Columns.Last();
@@ -158,7 +158,7 @@ namespace ExplorerColumns
             W.Width = 1440;
             W.UpdateLayout();
             await Task.Delay(80);
-            await History(false);
+            await MoveHistory(false);
             W.UpdateLayout();
             check(tab.Columns.Count == 1 && Math.Abs(tab.Columns[0].View.ActualWidth - tab.Scroll.ActualWidth) < 2.0, "back navigation expands remaining last column again");
             column = tab.Columns[0];

@@ -64,7 +64,7 @@ namespace ExplorerColumns
             }
         }
 
-        private async Task VerifyFolderStatistics(string output)
+        internal async Task VerifyFolderPreview(string output)
         {
             Directory.CreateDirectory(output);
             var source = Path.Combine(output, "统计示例");

@@ -16,41 +16,7 @@ using System.Windows.Media.Imaging;
 
 namespace ExplorerColumns {
     internal sealed partial class ModernController {
-        private async Task<ModernColumn> AddColumn(BrowserTab t, string path) {
-            // Opening a new column is a new navigation, so forward history is discarded.
-            t.Forward.Clear();
-            while (t.Columns.Count > t.ActiveIndex + 1) t.Columns.RemoveAt(t.Columns.Count-1);
-            // The listing runs off the UI thread. The column is built only after it finishes.
-            var entries = await Task.Run(() => Files.List(path, hidden));
-            var col = new ModernColumn(path, entries);
-            col.List.ItemsSource = col.All;
-            var menu = FileMenu(t, col);
-            // Right-clicking makes this column active before its menu opens, so menu actions act
-            // on its selection.
-            col.List.ContextMenu = menu; col.List.PreviewMouseRightButtonDown += (s, e) => t.ActiveColumn = col;
-            // The suppress flag and the active-tab check stop selection changes made in code, or
-            // in a background tab, from stealing the active column or starting a preview.
-            col.List.SelectionChanged += async (s, e) => { if (suppress || t!=active) return; t.ActiveColumn=col; if (PreviewOn()) await Preview(Selected()); else UpdateActions(); };
-            col.List.PreviewMouseDoubleClick += async (s, e) => { var src = e.OriginalSource as DependencyObject; var row = Ancestor<ListViewItem>(src); if (row!=null) { await Select(t, col, true);} };
-            col.List.PreviewKeyDown += (s, e) => {
-                if (e.Key==Key.Enter) { OpenSelected(); e.Handled=true; }
-                else if (e.Key==Key.Right) { var r=col.List.SelectedItem as FileRow; if (r!=null && r.Item.Directory) Run(()=>Select(t,col,false));}
-                else if (e.Key==Key.Left) { var i=t.Columns.IndexOf(col); if (i>0) t.Columns[i-1].List.Focus(); e.Handled=true; }
-            };
-            t.Columns.Add(col); t.ActiveIndex=t.Columns.Count-1; t.ActiveColumn=col; return col;
-        }
 
-        private async Task Thumbnails(ModernColumn col) {
-            var paths = col.All.Where(r=>!r.Item.Directory && string.Equals(r.Extension,".jpg",StringComparison.OrdinalIgnoreCase) || !r.Item.Directory && string.Equals(r.Extension,".jpeg",StringComparison.OrdinalIgnoreCase) || !r.Item.Directory && string.Equals(r.Extension,".png",StringComparison.OrdinalIgnoreCase) || !r.Item.Directory && string.Equals(r.Extension,".bmp",StringComparison.OrdinalIgnoreCase) || !r.Item.Directory && string.Equals(r.Extension,".gif",StringComparison.OrdinalIgnoreCase)).Select(r=>r.Item.Path);
-            foreach (var p in paths) {
-                // A column whose ItemsSource has been cleared stops loading thumbnails.
-                if (col.List.ItemsSource==null) return;
-                var bmp = await Task.Run(()=>Thumbnail.Get(p,128));
-                // The row is looked up again by path after each await. Yielding between images
-                // keeps the UI responsive.
-                if (bmp!=null && col.List.ItemsSource!=null) { var row = col.All.FirstOrDefault(r=>Same(r.Item.Path,p)); if (row!=null) row.Icon=bmp; await Task.Yield(); }
-            }
-        }
         private static T Ancestor<T>(DependencyObject child) where T:DependencyObject { while (child!=null) { if (child is T) return (T)child; child=VisualTreeHelper.GetParent(child);} return null; }
         private ImageSource Icon(Entry e) {
             // Icons are cached per extension, with one shared key for all folders. Files that
@@ -63,17 +29,6 @@ namespace ExplorerColumns {
             value=bmp; icons[key]=value; return value;
         }
 
-        private async Task Select(BrowserTab t, ModernColumn col, bool navigateFolder=true) {
-            // Columns to the right of the clicked column are removed before the selection is acted
-            // on.
-            int ordinal=t.Columns.IndexOf(col); while (t.Columns.Count>ordinal+1) t.Columns.RemoveAt(t.Columns.Count-1);
-            var row=col.List.SelectedItem as FileRow; if (row==null) { Files.Log("Select(): no selected row"); UpdateActions(); return; }
-            if (row.Item.Directory) {
-                Files.Log("Select(): " + row.Item.Path + " navigate=" + navigateFolder);
-                if (navigateFolder) { Go(t,row.Item.Path,false); await AddColumn(t,row.Item.Path); UpdateChrome(); if (PreviewOn()) await Preview(row.Item); }
-                else { t.ActiveIndex=t.Columns.Count-1; t.ActiveColumn=t.Columns[t.ActiveIndex]; UpdateChrome(); if (PreviewOn()) await Preview(row.Item); }
-            } else { t.ActiveIndex=ordinal; t.ActiveColumn=col; UpdateChrome(); if (PreviewOn()) await Preview(row.Item); }
-        }
         private void Filter(BrowserTab t) {
             // Only the last column is filtered. The suppress flag stops the filter's selection
             // changes from starting previews.
@@ -136,25 +91,9 @@ namespace ExplorerColumns {
             if (!show) { previewVersion++; CancelFolderSummary(); ClearDocument(); }
             else if (active!=null) Run(()=>Preview(Selected()));
         }
-        private async Task Preview(Entry e) {
-            CancelFolderSummary();
-            if (active==null || active.ActiveColumn==null) return;
-            // Each call takes a new version number. Asynchronous preview work can compare against
-            // it and drop results when a newer preview has started.
-            int version=++previewVersion;
-            try {
-                if (e==null) { ClearPreview(); return; }
-                if (e.Directory) { await FolderSummary(e.Path,e.Path,false,version); return; }
-                UpdateMeta(e);
-                if (Preview_Try(e)) return;
-                if (Preview_Image(e.Path)) return;
-                if (Preview_Video(e.Path)) return;
-                Preview_Icon(e.Path);
-            } catch (Exception ex) { Files.Log("Preview error: " + ex); ClearPreview(); Preview_Icon(e.Path); } finally { busy=false; UpdateActions(); }
-        }
 
         private ContextMenu Menu(FrameworkElement target) { return new ContextMenu { Resources=W.Resources, PlacementTarget=target }; }
-        private void Item(ContextMenu menu,string name,Action action,bool enabled) { var m=new MenuItem{Header=name,IsEnabled=enabled}; m.Click+=(s,e)=>Guard(action); menu.Items.Add(m); }
+        private void Item(ContextMenu menu,string name,Action action,bool enabled=true) { var m=new MenuItem{Header=name,IsEnabled=enabled}; m.Click+=(s,e)=>Guard(action); menu.Items.Add(m); }
         private ContextMenu FileMenu(BrowserTab tab, ModernColumn col) {
             var menu=Menu(col.List);
             // The menu is rebuilt each time it opens, so enabled states match the current
@@ -196,7 +135,7 @@ namespace ExplorerColumns {
         /// In Files view mode a folder opens as a column in the current tab. In any other mode it
         /// navigates the tab.
         /// </summary>
-        private void OpenSelected() { Entry e=Selected(); if (e==null) return; if (e.Directory) { if (active.ViewMode!=ViewMode.Files) Run(()=>Go(active,e.Path,true)); else { var tab=active;var col=tab.ActiveColumn; Run(()=>Select(tab,col,true)); } } else Process.Start(new ProcessStartInfo(e.Path){UseShellExecute=true}); }
+        private void OpenSelected() { Entry e=Selected(); if (e==null) return; if (e.Directory) { if (active.ViewMode!=0) Run(()=>Go(active,e.Path,true)); else { var tab=active;var col=tab.ActiveColumn; Run(()=>Select(tab,col,true)); } } else Process.Start(new ProcessStartInfo(e.Path){UseShellExecute=true}); }
         private void CopyPath() { var e=Selected(); var p=e==null?active.Current:e.Path; if (p!=null) Clipboard.SetText(p); }
         private void Copy(bool cut) {
             string[] paths=Selection().Select(e=>e.Path).ToArray(); if (paths.Length==0) return;

@@ -22,54 +22,6 @@ namespace ExplorerColumns
 {
     internal sealed partial class ModernController
     {
-        internal async Task VerifyMenuTheme(string output)
-        {
-            // The current theme becomes the index Setup expects: 1 for dark, 2 for light, 0 for
-            // anything else, so the test can put the theme back.
-            int original = theme == "深色" ? 1 : theme == "浅色" ? 2 : 0;
-            string[] snapshot = BrowserPreferences();
-            try
-            {
-                File.WriteAllText(output, "菜单主题测试开始\r\n");
-                // A nearly invisible 1x1 window placed off screen gives the menu a real owner and
-                // handle without showing anything.
-                System.Windows.Window parent = new System.Windows.Window
-                {
-                    Width = 1, Height = 1, Left = -10000, Top = -10000,
-                    WindowStyle = WindowStyle.None, ShowInTaskbar = false,
-                    AllowsTransparency = true, Opacity = 0.01
-                };
-                parent.Show();
-                new WindowInteropHelper(parent).EnsureHandle();
-                ContextMenu menu = new ContextMenu
-                {
-                    PlacementTarget = parent, Placement = PlacementMode.MousePoint
-                };
-                Item(menu, "主菜单项", () => { });
-                Item(menu, "文件类型", () => { });
-                menu.Items.Add(new Separator());
-                Item(menu, "排序方式", () => { });
-                menu.IsOpen = true;
-                // Gives the menu time to open and apply its theme before the colors are read.
-                await Task.Delay(450);
-                bool ok = IsMenuLight(menu) == (theme == "浅色");
-                File.AppendAllText(output, "原始主题 " + theme + "\r\n");
-                menu.IsOpen = false;
-                parent.Close();
-                // Settings are restored on both success and failure so the test leaves the user's
-                // theme and browser choices as they were.
-                Setup(original, snapshot);
-                File.AppendAllText(output, ok ? "屏幕菜单 PASS\r\nTHEME OK\r\n" : "屏幕菜单 FAIL\r\nTHEME FAIL\r\n");
-            }
-            catch (Exception e)
-            {
-                Error(e);
-                // Writing the trace can fail too, for example when the output path is the cause;
-                // that failure is swallowed so Setup below still runs.
-                try { File.AppendAllText(output, e.ToString()); } catch { }
-                Setup(original, snapshot);
-            }
-        }
 
         private void LoadBrowserPreferences(string[] values)
         {
@@ -300,79 +252,6 @@ namespace ExplorerColumns
             menu.IsOpen = true;
         }
 
-        internal async Task VerifyViews(string output)
-        {
-            try
-            {
-                File.WriteAllText(output, "视图交互测试开始\r\n");
-                foreach (string name in viewNames)
-                {
-                    // The menu from the previous pass is closed first so the IsOpen check below
-                    // proves this click opened it.
-                    C<Button>("ViewButton").ContextMenu.IsOpen = false;
-                    await D(1);
-                    await Guard(() => ViewMenu(), true);
-                    await D(1);
-                    ContextMenu menu = C<Button>("ViewButton").ContextMenu;
-                    await D(1);
-                    if (!menu.IsOpen) throw new InvalidOperationException("点击视图按钮没有打开菜单");
-                    MenuItem target = null;
-                    foreach (object raw in menu.Items)
-                        if (raw is MenuItem item && Text(item).Contains(name)) target = item;
-                    if (target == null) throw new InvalidOperationException("菜单项不存在：" + name);
-                    await Click(target);
-                    await D(2);
-                    File.AppendAllText(output, name + " PASS\r\n");
-                }
-                SetViewMode(0);
-                await Guard(ResetActiveWidth, true);
-                await D(1);
-                await Guard(AddTab);
-                await D(1);
-                await Guard(AddTab);
-                await D(1);
-                await Guard(() => Bookmark(null));
-                await D(2);
-                FolderPin(FolderPinEntry());
-                await D(1);
-                Favorite();
-                await D(1);
-                Pin(@"C:\Windows\System32\drivers\etc\hosts");
-                await D(1);
-                await Guard(ShowSettings);
-                await D(1);
-                MainList().SelectAll();
-                // Runs on the UI thread, so WPF lets this snapshot read the same list the async
-                // workers mutate; the counts are meaningless if they ran concurrently.
-                await D(1);
-                File.AppendAllText(output,
-                    "tabs=" + tabs.Count
-                    + " path=" + (active.Current ?? "")
-                    + " selected=" + ((Selected()?.Count ?? 0) == MainList().Items.Count)
-                    + " columns=" + active.Columns.Count
-                    + " columnSync=" + active.Columns.All(c => Same(c.Path, active.Columns[active.Columns.Count - 1].Path))
-                    + " sidebar=" + FavoriteCount()
-                    + "\r\n");
-                CloseTab(active.Tab);
-                await D(1);
-                BrowserTab remaining = tabs.FirstOrDefault();
-                if (remaining != null) Switch(remaining);
-                await D(1);
-                await Settings("不变");
-                await D(1);
-                await Settings("Desktop");
-                await D(1);
-                await RefreshMain();
-                await D(1);
-                SaveSettings();
-                // The test closes its tabs, so any tab left over, or an empty status bar, means a
-                // step failed.
-                if (tabs.Count != 0 || String.IsNullOrEmpty(C<TextBlock>("StatusText").Text))
-                    throw new InvalidOperationException("视图测试中的标签或状态栏验证失败");
-                File.AppendAllText(output, "VIEWS OK\r\n");
-            }
-            catch (Exception e) { File.WriteAllText(output, e.ToString()); }
-        }
 
         private void CancelFolderSummary()
         {
@@ -451,78 +330,6 @@ namespace ExplorerColumns
             // only after other handlers may have run.
             if (version != previewVersion || token.IsCancellationRequested) return;
             DisplayFolderTotals(entry, totals, true);
-        }
-        internal async Task VerifyFolderPreview(string output)
-        {
-            Entry original = active == null || active.ActiveColumn == null ? null : active.ActiveColumn.Selected;
-            bool restore = active != null;
-            try
-            {
-                File.WriteAllText(output, "文件夹摘要测试开始\r\n");
-                SelectState(tabs.Last());
-                if (!restore) await Guard(AddTab);
-                BrowserTab tab = active;
-                ModernColumn col = tab.Columns.Last();
-                FileRow folder = col.All.First(r => r.Item.Directory);
-                folder.Item.Path = Platform.Start;
-                folder.Name = "测试文件夹";
-                col.List.SelectedItem = folder;
-                while (tab.ActiveColumn == null || tab.ActiveColumn.Selected != folder.Item) await D();
-                // Awaits the summary started by that selection so the pane text is final before it
-                // is read.
-                await folderSummaryTask; await D(2);
-                string displayed = C<TextBlock>("PreviewDetails").Text;
-                Image image = C<Image>("PreviewImage");
-                bool hasLegacyIcon = image.Source == W.FindResource("FolderPreviewIcon");
-                string text = "含子文件夹="
-                    + tab.Columns.Last().All.Count(r => r.Item.Directory)
-                    + " 文件=" + tab.Columns.Last().All.Count(r => !r.Item.Directory)
-                    + " 显示大小=" + displayed.Contains("总大小")
-                    + " 大小文字=" + Files.SizeText(new DirectoryInfo(folder.Item.Path).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length))
-                    + " 尺寸=" + image.ActualWidth + "x" + image.ActualHeight
-                    + " 图片大小=" + ((BitmapSource)image.Source).PixelWidth
-                    + " 遗留图标=" + hasLegacyIcon
-                    + " 操作=" + (C<Button>("CopyButton").IsEnabled ? "文件操作可用" : "文件操作禁用")
-                    + (tab.ViewMode == 3 ? " 隐藏文件夹摘要=" + (C<Border>("PreviewPane").Visibility != Visibility.Visible) : "")
-                    + (tab.ViewMode != 3 && col == tab.Columns.Last()
-                        ? " 隐藏文件夹摘要=" + (C<Border>("PreviewPane").Visibility != Visibility.Visible) : "")
-                    + "\r\n";
-                if (tab.ViewMode != 3)
-                {
-                    SetViewMode(3);
-                    await D();
-                    await folderSummaryTask;
-                    await D(2);
-                    text += "大图标摘要=" + (C<Border>("PreviewPane").Visibility != Visibility.Visible)
-                        + " 大图标无右侧面板=" + (C<Border>("PreviewPane").Visibility != Visibility.Visible
-                            && tab.Scroll.ExtentWidth <= tab.Scroll.ViewportWidth + 1)
-                        + "\r\n";
-                    SetViewMode(0);
-                    await D();
-                    await folderSummaryTask;
-                    await D(2);
-                }
-                File.AppendAllText(output, text);
-                await Guard(Unshare);
-                // Closes only a tab this test opened that is no longer active.
-                if (tab != active && tabs.Contains(tab)) CloseTab(tab);
-                col.List.SelectedIndex = -1;
-                if (original != null)
-                {
-                    if (restore)
-                    {
-                        tab.ActiveColumn = col;
-                        OpenChild(col, original);
-                    }
-                    StackPanel root = C<StackPanel>("Roots");
-                    FileRow target = root.Children.OfType<Button>().Select(b => b.Tag as FileRow)
-                        .FirstOrDefault(r => r != null && Same(r.Item.Path, original.Path));
-                    if (target != null) root.Tag = new System.Action(() => OpenItem(null, target));
-                    MainList().SelectedIndex = -1;
-                }
-                File.AppendAllText(output, "FOLDER_PREVIEW OK\r\n");
-            }
-            catch (Exception e) { File.WriteAllText(output, e.ToString()); }
         }
 
         private void ClearFileDropFeedback()
@@ -754,30 +561,9 @@ namespace ExplorerColumns
         }
         private async Task RefreshTransferTabs()
         {
-            BrowserTab original = active;
-            List<ColumnRestore> restores = new List<ColumnRestore>();
-            foreach (BrowserTab tab in tabs.ToArray())
-            {
-                // The active tab is captured differently from the others; the captures are kept so
-                // each tab's position is restored after its rows are reloaded.
-                ColumnRestore restore = tab == active ? Capture(tab) : CaptureRestore(tab);
-                if (tab == active && WantsPreview(false) && tab.ActiveColumn != null) await Preview(tab.ActiveColumn.Selected);
-                foreach (ModernColumn col in tab.Columns.ToArray())
-                {
-                    // Selected paths are kept case-insensitively because the reload creates new
-                    // row objects, and Windows paths ignore case.
-                    HashSet<string> paths = new HashSet<string>(col.List.SelectedItems.Cast<FileRow>().Select(r => r.Item.Path), StringComparer.OrdinalIgnoreCase);
-                    col.All = Rows(tab, col.Path); Sort(col); Filter(tab);
-                    col.List.SelectedItems.Clear();
-                    foreach (FileRow row in col.All) if (paths.Contains(row.Item.Path)) col.List.SelectedItems.Add(row);
-                }
-                if (tab.Columns.Count > 0) tab.ActiveColumn = tab.Columns.Last();
-                else hidden = false;
-                UpdateActions(); restores.Add(restore);
-            }
-            if (original != null) SelectState(original);
-            await Restore(restores);
-            if (active == null) { await DrawRoot(); await Preview(null); UpdateActions(); }
+            // Every open tab is reloaded at its own location and selection after a copy or move; a
+            // tab whose folder went away moves to the nearest folder that still exists.
+            await RefreshAll();
         }
         private void SelectAllFiles()
         {
@@ -798,18 +584,6 @@ namespace ExplorerColumns
             Run(() => Select(tab, col, false));
         }
 
-        private static IEnumerable<ListBoxItem> RealizedSelectionItems(DependencyObject parent)
-        {
-            int count = VisualTreeHelper.GetChildrenCount(parent);
-            // Walks children from last to first, so items come back in reverse visual order.
-            for (int i = count - 1; i >= 0; i--)
-            {
-                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
-                ListBoxItem item = child as ListBoxItem;
-                if (item != null) yield return item;
-                else foreach (ListBoxItem nested in RealizedSelectionItems(child)) yield return nested;
-            }
-        }
         private void BindFileSelection(BrowserTab tab)
         {
             ModernColumn column = null;

@@ -43,11 +43,22 @@ internal sealed partial class ModernController
         // While busy, no tab is created at all, so callers get no new tab and no error.
         if (busy) return;
         var t = new BrowserTab { ViewMode = defaultViewMode };
-        BindFileSelection(t);
-        t.Scroll.SizeChanged += (_, _) => ApplyViewLayout(t);
+        WireTab(t);
         tabs.Add(t);
         Switch(t);
         await Go(t, path, false);
+    }
+
+    /// <summary>
+    /// Every tab, the first one from Start included, gets the default view mode, both box
+    /// selections and a layout that follows its size.
+    /// </summary>
+    private void WireTab(BrowserTab t)
+    {
+        t.ViewMode = defaultViewMode;
+        BindFileSelection(t);
+        t.Scroll.SizeChanged += (_, _) => ApplyViewLayout(t);
+        new er(this, t);
     }
 
     private async Task Go(BrowserTab t, string? p, bool r)
@@ -127,7 +138,7 @@ internal sealed partial class ModernController
         if (t.Version == v && ReferenceEquals(active, t)) await Preview(Selected());
     }
 
-    private void List(object s, MouseButtonEventArgs e)
+    private void OpenSelected(object s, MouseButtonEventArgs e)
     {
         if (Ancestor<ListBoxItem>(e.OriginalSource as DependencyObject) is not null) Guard(OpenSelected);
     }
@@ -169,49 +180,6 @@ internal sealed partial class ModernController
         }
     }
 
-    private async Task<ModernColumn> AddColumn(BrowserTab t, string path)
-    {
-        // The width never drops below 180. For example, a viewport of 150 still gives a panel of
-        // 180.
-        var panelWidth = Math.Max(180, t.Scroll.ViewportWidth - 2);
-        var col = new ModernColumn(panelWidth);
-        // The default width is clamped into 180 to (panel − 24). For example, with a default of
-        // 400 and a panel of 300, the width is 276.
-        col.ColumnWidth = Math.Max(180, Math.Min(panelWidth - 24, defaultColumnWidth));
-        col.SplitterThumb.DragDelta += (_, e) =>
-        {
-            col.ColumnWidth = Math.Max(180, Math.Min(520, col.ColumnWidth + e.HorizontalChange));
-            ApplyViewLayout(t);
-        };
-        // Selection changes made by Restore or under suppress do not trigger Select. This keeps a
-        // rebuild from opening columns of its own.
-        col.List.SelectionChanged += (_, _) => { if (!t.Rebuilding && !suppress && ReferenceEquals(active, t)) Run(() => Select(t, col, true)); };
-        col.List.PreviewMouseDown += (_, e) =>
-        {
-            // Pressing an unselected item drops any multi-selection first. suppress keeps these
-            // two intermediate changes from each running Select.
-            if (Ancestor<ListBoxItem>(e.OriginalSource as DependencyObject) is { IsSelected: false } item)
-            {
-                suppress = true;
-                col.List.SelectedItems.Clear();
-                item.IsSelected = true;
-                suppress = false;
-            }
-            t.ActiveColumn = col;
-            UpdateActions();
-        };
-        col.List.GotKeyboardFocus += (_, _) => { if (!ReferenceEquals(t.ActiveColumn, col)) { t.ActiveColumn = col; UpdateActions(); } };
-        var token = new CancellationToken();
-        var list = await Task.Run(() => Files.Read(path, hidden, token), token);
-        var all = list.Select(Row).ToList();
-        col.All.Clear();
-        foreach (var r in all) col.All.Add(r);
-        all.ForEach(ApplyCache);
-        t.Columns.Add(col);
-        ApplyViewLayout(t);
-        Run(() => Thumbnails(col));
-        return col;
-    }
 
     private async Task MoveHistory(bool forward)
     {
@@ -246,79 +214,5 @@ internal sealed partial class ModernController
         else await Restore(t, now);
     }
 
-    internal async Task VerifySelection(string output)
-    {
-        // The check is polled up to 30 times, 120 ms apart. On the first exception it reports the
-        // error and stops.
-        for (int i = 0; i < 30; i++)
-        {
-            try
-            {
-                if (ActualSelection().Contains(Path.GetFileNameWithoutExtension(Path.GetFileName(output))))
-                {
-                    Log("默认选中验证：系统分析已自动选中新项目。");
-                    return;
-                }
-                if (active is { } tab)
-                {
-                    // Bumping Version makes any Restore in flight on this tab treat itself as
-                    // superseded before Select runs.
-                    tab.Version++;
-                    await Select(tab, null, false);
-                }
-                else
-                {
-                    var c = ActualSelection().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                    var n = Path.GetFileNameWithoutExtension(Path.GetFileName(output));
-                    foreach (var candidate in tabs)
-                    {
-                        foreach (var col in candidate.Columns)
-                        {
-                            var r = col.All.FirstOrDefault(x => c.Contains(x.Item.Name) || Same(x.Item.Name, n));
-                            if (r is null || !ReferenceEquals(candidate, active) && !Same(candidate.Query, n)) continue;
-                            suppress = true;
-                            col.List.SelectedItem = r;
-                            col.List.ScrollIntoView(r);
-                            suppress = false;
-                            var t = candidate;
-                            while (ReferenceEquals(t.ActiveColumn, col) && tabs.Count > 0 && !ReferenceEquals(t.Columns[t.Columns.Count - 1], col)) t.Columns[t.Columns.Count - 1].Cancel();
-                            await AddColumn(t, Path.Combine(col.Folder!, r.Item.Name));
-                            await Select(t, col, false);
-                            UpdateActions();
-                            Log("默认选中验证：系统分析已自动选中新项目。");
-                            return;
-                        }
-                    }
-                }
-            }
-            catch (Exception ex) { Error(ex); return; }
-            await Task.Delay(120);
-        }
-        Log("默认选中验证：五秒内仍未检测到新项目，未强制改变当前选择。");
-    }
 
-    internal async Task VerifyDragDrop(string output)
-    {
-        string target = Path.GetDirectoryName(output)!;
-        for (int i = 0; i < 30; i++)
-        {
-            try
-            {
-                if (sidebarItems.Any(x => Same(x.Path, target)))
-                {
-                    Log("侧边栏拖拽验证：系统已接收拖入文件夹。");
-                    return;
-                }
-                var closed = !(active?.Closed == false);
-                if (!closed || await DropFolder(target, target))
-                {
-                    Log("侧边栏拖拽验证：系统已接收拖入文件夹。");
-                    return;
-                }
-            }
-            catch (Exception ex) { Error(ex); return; }
-            await Task.Delay(120);
-        }
-        Log("侧边栏拖拽验证：五秒仍未接收拖入文件夹。");
-    }
 }

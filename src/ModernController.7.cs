@@ -14,7 +14,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using WinForms = System.Windows.Forms;
 namespace ExplorerColumns{internal sealed partial class ModernController{
-async Task<ModernColumn> CreateColumnAsync(BrowserTab t,string path){
+async Task<ModernColumn> AddColumn(BrowserTab t,string path){
 var col=new ModernColumn{Path=path};
 col.View.Width=232;col.View.Height=Math.Max(160,t.Scroll.ActualHeight-18);
 col.View.ColumnDefinitions.Add(new ColumnDefinition());col.View.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(4)});
@@ -33,22 +33,22 @@ div.DragDelta+=(s,e)=>{col.View.Width=Math.Max(120,Math.Min(600,col.View.Width+e
 col.View.Children.Add(div);col.Title=title;col.Divider=div;
 ConfigureColumnView(t,col);
 t.Columns.Add(col);t.Strip.Children.Add(col.View);ApplyViewLayout(t);
-col.List.SelectionChanged+=async(s,e)=>await NavigateAsync(t,col);
+col.List.SelectionChanged+=async(s,e)=>await Select(t,col,true);
 // Right-click selects the row under the pointer first, so the context menu acts on that row.
-col.List.PreviewMouseRightButtonDown+=(s,e)=>{var item=VisualUp<ListBoxItem>((DependencyObject)e.OriginalSource);if(item!=null){col.List.SelectedItem=item.DataContext;item.Focus();}};
+col.List.PreviewMouseRightButtonDown+=(s,e)=>{var item=Ancestor<ListBoxItem>((DependencyObject)e.OriginalSource);if(item!=null){col.List.SelectedItem=item.DataContext;item.Focus();}};
 col.List.MouseDoubleClick+=OpenSelected;BindNativeMenu(t,col);
 BindFileDragDrop(t,col);
 // Only the rightmost column takes over as active and refreshes the preview when it gains focus.
 col.List.GotKeyboardFocus+=async(s,e)=>{if(t.Columns[t.Columns.Count-1]==col){t.ActiveColumn=col;UpdateActions();await Preview(col.List.SelectedItem is FileRow fr?fr.Item:null);}};
 var token=col.Cancel.Token;
 List<Entry> es;
-try{es=await Task.Run(()=>Files.Load(path),token);}
+try{es=await Task.Run(()=>Files.Read(path,hidden,token),token);}
 catch(OperationCanceledException){return col;}
 catch(Exception ex){col.Footer.Text="无法读取此位置";col.Footer.ToolTip=ex.Message;if(active==t)C<TextBlock>("StatusText").Text=ex.Message;return col;}
 // The column may have been cancelled or its tab closed while Files.Load ran on the pool; the
 // partly built column is returned without rows.
 if(token.IsCancellationRequested||t.Closed)return col;
-col.All=es.Select(e=>new FileRow(e)).ToList();Sort(col);col.Footer.Text=$"{col.All.Count} 个项目";
+col.All=es.Select(Row).ToList();Sort(col);col.Footer.Text=$"{col.All.Count} 个项目";
 Run(async()=>await LoadThumbs(col));
 return col;}
 
@@ -60,7 +60,7 @@ return col;}
 async Task LoadThumbs(ModernColumn col){foreach(var row in col.All.Where(r=>!r.Item.Directory&&imageExtensions.Contains(Path.GetExtension(r.Item.Path).ToLowerInvariant())&&r.Item.Size<=40*1024*1024).Take(100)){if(col.Cancel.IsCancellationRequested||closing)return;try{var img=await Task.Run(()=>{using var fs=new FileStream(row.Item.Path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);var bi=new BitmapImage();bi.BeginInit();bi.CacheOption=BitmapCacheOption.OnLoad;bi.DecodePixelWidth=64;bi.StreamSource=fs;bi.EndInit();bi.Freeze();return bi;});
 // Cancellation is checked again after decoding so a closed column or app never receives icons.
 if(col.Cancel.IsCancellationRequested||closing)return;row.Icon=img;}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or NotSupportedException or System.Runtime.InteropServices.COMException or ArgumentException){}}}
-async Task NavigateAsync(BrowserTab t,ModernColumn col,bool navigateFolder=false){if(busy||t.Rebuilding)return;t.ActiveColumn=col;var omitted=col.List.SelectedItems.Cast<FileRow>().ToList();var i=t.Columns.IndexOf(col);if(i<0)return;
+async Task Select(BrowserTab t,ModernColumn col,bool navigateFolder=false){if(busy||t.Rebuilding)return;t.ActiveColumn=col;var omitted=col.List.SelectedItems.Cast<FileRow>().ToList();var i=t.Columns.IndexOf(col);if(i<0)return;
 // Any view mode other than 0 shows no cascade of columns, so selection only updates the preview
 // and actions.
 if(t.ViewMode!=0){UpdateActions();await Preview(omitted.Count==1?omitted[0].Item:null) ;return;}

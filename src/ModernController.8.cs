@@ -19,7 +19,7 @@ namespace ExplorerColumns
         /// InvalidOperationException at the first failure, so modern-result.txt is written only
         /// when every check passes.
         /// </summary>
-        public async Task RunFixtureAsync(string output)
+        internal async Task VerifyModern(string output)
         {
             Directory.CreateDirectory(output);
             // A random eight-character suffix gives each run its own fixture folder, so leftovers
@@ -88,9 +88,9 @@ namespace ExplorerColumns
             await Capture(Path.Combine(output, "新版界面-浅色.png"));
             // Back from the image selection lands on design with three columns, so each history
             // step covers a whole selection, not only a folder change.
-            await History(false);
+            await MoveHistory(false);
             expect(Same(main.Current, design) && main.Columns.Count == 3, "back restores parent chain");
-            await History(true);
+            await MoveHistory(true);
             expect(Same(main.Current, nested) && main.Columns.Count == 4, "forward restores chain");
             await NewTab(Path.Combine(root, "个人文档"));
             expect(tabs.Count == 2 && active.Columns.Count == 1, "independent new tab");
@@ -170,6 +170,46 @@ namespace ExplorerColumns
             results.Add("All modern integration checks passed. User documents and clipboard were not modified.");
             File.WriteAllLines(Path.Combine(output, "modern-result.txt"), results, Encoding.UTF8);
             W.Close();
+        }
+
+        /// <summary>
+        /// Office and PDF preview checks: a .docx, .xlsx, .pptx and .pdf are written into a fresh
+        /// fixture folder, each is selected in its column, and its preview is judged by the
+        /// DocumentStatus it reports, either a system preview handler or the built-in reader.
+        /// </summary>
+        private async Task VerifyIntegration(string output, Action<bool, string> expect)
+        {
+            string folder = Path.Combine(output, "documents-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(folder);
+            const string types = "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"xml\" ContentType=\"application/xml\"/><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/></Types>";
+            const string relations = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/{0}\" Target=\"{1}\"/></Relationships>";
+            const string r = "xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
+            Package(Path.Combine(folder, "报告.docx"), new Dictionary<string, string> {
+                { "[Content_Types].xml", types },
+                { "word/document.xml", "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>内置 Word 阅读</w:t></w:r></w:p></w:body></w:document>" } });
+            Package(Path.Combine(folder, "表格.xlsx"), new Dictionary<string, string> {
+                { "[Content_Types].xml", types },
+                { "xl/workbook.xml", "<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" " + r + "><sheets><sheet name=\"数据\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>" },
+                { "xl/_rels/workbook.xml.rels", string.Format(relations, "worksheet", "worksheets/sheet1.xml") },
+                { "xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData><row r=\"1\"><c r=\"A1\" t=\"inlineStr\"><is><t>内置 Excel 阅读</t></is></c><c r=\"B1\"><v>42</v></c></row></sheetData></worksheet>" } });
+            Package(Path.Combine(folder, "演示.pptx"), new Dictionary<string, string> {
+                { "[Content_Types].xml", types },
+                { "ppt/presentation.xml", "<p:presentation xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" " + r + "><p:sldIdLst><p:sldId id=\"256\" r:id=\"rId1\"/></p:sldIdLst></p:presentation>" },
+                { "ppt/_rels/presentation.xml.rels", string.Format(relations, "slide", "slides/slide1.xml") },
+                { "ppt/slides/slide1.xml", "<p:sld xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><p:cSld><p:spTree><p:sp><p:txBody><a:p><a:r><a:t>内置 PowerPoint 阅读</a:t></a:r></a:p></p:txBody></p:sp></p:spTree></p:cSld></p:sld>" } });
+            PdfFixture(Path.Combine(folder, "说明.pdf"));
+            await Go(active, folder, false);
+            foreach (string name in new[] { "报告.docx", "表格.xlsx", "演示.pptx", "说明.pdf" })
+            {
+                await Pick(active, 0, Path.Combine(folder, name));
+                // A system preview handler reports through a callback, and an Office file it
+                // fails on falls back to the built-in reader, so the status is polled for up to
+                // about five seconds. A PDF with no system handler reports that none is available.
+                bool office = Path.GetExtension(name) != ".pdf";
+                Func<bool> shown = () => DocumentStatus == "系统预览已加载" || DocumentStatus == (office ? "内置 Office 阅读已加载" : "本机没有可用的 PDF 系统预览器，可双击文件使用默认应用打开。");
+                for (int i = 0; i < 100 && !shown(); i++) await Task.Delay(50);
+                expect(shown(), Path.GetExtension(name) + " preview (" + DocumentStatus + ")");
+            }
         }
     }
 }

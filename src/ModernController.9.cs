@@ -27,16 +27,16 @@ using Grid = System.Windows.Controls.Grid;
 namespace ExplorerColumns {
     internal sealed partial class ModernController {
         // BEGIN MODERN UI
-        private async Task go(BrowserTab tab, int index, string path) { var col = tab.Columns[index]; var item = col.All.Single(x => Same(x.Path, path)); suppress = true; col.List.SelectedItems.Clear(); col.List.SelectedItem = item; suppress = false; await Select(tab, col, true); }
+        private async Task Pick(BrowserTab tab, int index, string path) { var col = tab.Columns[index]; var item = col.All.Single(x => Same(x.Item.Path, path)); suppress = true; col.List.SelectedItems.Clear(); col.List.SelectedItem = item; suppress = false; await Select(tab, col, true); }
         /// <summary>
         /// Waits briefly and forces a layout pass so the render reflects the current state; the
         /// bitmap is sized by rounding up the root's actual size at 96 DPI, so a 800.4 by 600 root
         /// gives an 801 by 600 PNG.
         /// </summary>
-        private async Task capture(string path) { await Task.Delay(120); W.UpdateLayout(); var root = C<Grid>("LayoutRoot"); var bitmap = new RenderTargetBitmap((int)Math.Ceiling(root.ActualWidth), (int)Math.Ceiling(root.ActualHeight), 96, 96, PixelFormats.Pbgra32); bitmap.Render(root); var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using (var stream=File.Create(path)) encoder.Save(stream); }
+        private async Task Capture(string path) { await Task.Delay(120); W.UpdateLayout(); var root = C<Grid>("LayoutRoot"); var bitmap = new RenderTargetBitmap((int)Math.Ceiling(root.ActualWidth), (int)Math.Ceiling(root.ActualHeight), 96, 96, PixelFormats.Pbgra32); bitmap.Render(root); var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using (var stream=File.Create(path)) encoder.Save(stream); }
 
         // Native Office/PDF preview through the Windows shell's preview handler.
-        private async Task<bool> TrySystemDocumentPreview(Entry entry, int version)
+        private async Task<bool> DocumentPreview(Entry entry, int version)
         { string ext=Path.GetExtension(entry.Path).ToLowerInvariant(); var handlers=NativePreviewHost.Handlers(ext); bool office=officeExtensions.Contains(ext); string[] legacy={".doc",".xls",".ppt"}; bool oldOffice=legacy.Contains(ext); if(ext!=".pdf" && !office && !oldOffice && handlers.Count==0)return false; if(!previewShown)return true; var host=C<Grid>("DocumentPreview");
             host.Children.Clear(); host.RowDefinitions.Clear(); host.RowDefinitions.Add(new RowDefinition()); host.RowDefinitions.Add(new RowDefinition { Height=GridLength.Auto });
             var viewer=new ContentControl{ HorizontalContentAlignment=System.Windows.HorizontalAlignment.Stretch, VerticalContentAlignment=VerticalAlignment.Stretch }; host.Children.Add(viewer);

@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using FormClipboard = System.Windows.Forms.Clipboard;
 using FormDataFormats = System.Windows.Forms.DataFormats;
-using FormDragDrop = System.Windows.Forms.DragDrop;
 using FormDragDropEffects = System.Windows.Forms.DragDropEffects;
 using FormDataObject = System.Windows.Forms.DataObject;
 using FormMouseEventArgs = System.Windows.Forms.MouseEventArgs;
@@ -84,12 +83,6 @@ namespace ExplorerColumns {
     /// </summary>
     private void Error(Exception e){if(closing)return;C<System.Windows.Controls.TextBlock>("StatusText").Text=e.Message;if(testing)throw new InvalidOperationException("Verification error",e);MessageBox.Show(W,e.Message,"无法完成操作",MessageBoxButton.OK,MessageBoxImage.Asterisk);}
     /// <summary>
-    /// Run is async void, so any exception must be caught here or it would reach the dispatcher and
-    /// end the process. The busy flag is set for the whole await, and the Closing handler and
-    /// CloseTab both refuse to act while it is true.
-    /// </summary>
-    private async void Run(Func<Task> action){busy=true;try{await action();}catch(Exception e){if(!closing){C<System.Windows.Controls.TextBlock>("StatusText").Text=e.Message;if(testing)throw;MessageBox.Show(W,e.Message,"文件操作失败",MessageBoxButton.OK,MessageBoxImage.Warning);}}finally{busy=false;UpdateActions();}}
-    /// <summary>
     /// The "工作" folder under the user profile is preferred when it exists; otherwise the profile
     /// itself is home.
     /// </summary>
@@ -115,7 +108,7 @@ namespace ExplorerColumns {
       // A maximized window extends past the screen edge, so a 7 pixel margin keeps the content
       // inside the visible area.
       W.StateChanged+=delegate{C<System.Windows.Controls.Button>("MaxButton").Content=W.WindowState==WindowState.Maximized?"\uE923":"\uE922";C<System.Windows.Controls.Grid>("LayoutRoot").Margin=W.WindowState==WindowState.Maximized?new Thickness(7):new Thickness(0);};
-      Click("NewTabButton",delegate{Run(delegate{return NewTab(null);});});Click("BackButton",delegate{Run(delegate{return History(false);});});Click("ForwardButton",delegate{Run(delegate{return History(true);});});Click("UpButton",Up);Click("RefreshButton",delegate{Run(Refresh);});
+      Click("NewTabButton",delegate{Run(delegate{return NewTab(null);});});Click("BackButton",delegate{Run(delegate{return MoveHistory(false);});});Click("ForwardButton",delegate{Run(delegate{return MoveHistory(true);});});Click("UpButton",Up);Click("RefreshButton",delegate{Run(Refresh);});
       Click("NewFolderButton",NewFolder);Click("CopyButton",delegate{Copy(false);});Click("CutButton",delegate{Copy(true);});Click("PasteButton",Paste);Click("RenameButton",Rename);Click("DeleteButton",Delete);Click("SortButton",SortMenu);Click("ViewButton",ViewMenu);Click("MoreButton",MoreMenu);Click("SettingsButton",SettingsMenu);Click("PreviewToggle",delegate{TogglePreview(!previewShown);});Click("PreviewClose",delegate{TogglePreview(false);});
       WireAddress();
       C<System.Windows.Controls.TextBox>("SearchBox").TextChanged+=delegate{C<System.Windows.Controls.TextBlock>("SearchHint").Visibility=C<System.Windows.Controls.TextBox>("SearchBox").Text.Length==0?Visibility.Visible:Visibility.Collapsed;if(!suppress&&active!=null){active.Query=C<System.Windows.Controls.TextBox>("SearchBox").Text;Filter(active);}};
@@ -183,11 +176,6 @@ namespace ExplorerColumns {
     /// </summary>
     private static string ShortName(string p){if(p==null)return "主页";string value=Path.GetFileName(p.TrimEnd('\\'));return String.IsNullOrEmpty(value)?p:value;}
     /// <summary>
-    /// Naming runs at background priority so the tab's content is laid out first. A null path opens
-    /// home without adding a history entry.
-    /// </summary>
-    private async Task NewTab(string path){var tab=new BrowserTab();tabs.Add(tab);WireTab(tab);Switch(tab);await Go(tab,path,path!=null);W.Dispatcher.BeginInvoke(DispatcherPriority.Background,new Action(delegate{NewTabName(tab,false);}));}
-    /// <summary>
     /// suppress keeps the search box's TextChanged handler from writing the text back as a new
     /// query and refiltering while the box is only being synced to this tab.
     /// </summary>
@@ -215,27 +203,10 @@ namespace ExplorerColumns {
     private Location Snapshot(BrowserTab t){FileRow row=t.ActiveColumn==null?null:t.ActiveColumn.List.SelectedItem as FileRow;return new Location{Root=t.Root,Current=t.Current,Selection=row==null?null:row.Item.Path};}
     private void Remember(BrowserTab t){t.Back.Push(Snapshot(t));t.Forward.Clear();}
     /// <summary>
-    /// A null path means the home page and is allowed; any other path must exist or the navigation
-    /// fails before history is touched. History is only recorded when the tab already had a folder,
-    /// so the first load of a tab leaves Back empty.
-    /// </summary>
-    private async Task Go(BrowserTab t,string path,bool remember){if(t==null||(path!=null&&!Directory.Exists(path)))throw new DirectoryNotFoundException("文件夹不存在或无权访问:\n"+path);if(remember&&t.Current!=null)Remember(t);t.Root=path;await t.Load(path,null);Filter(t);if(t==active){suppress=true;C<System.Windows.Controls.TextBox>("SearchBox").Text=t.Query;suppress=false;Trim(t);UpdateSpinner();UpdateChrome();StartFolderSummaries(t);}}
-    /// <summary>
-    /// An entry whose folder has since vanished is not treated as an error; a fresh home tab is
-    /// opened instead. Columns are rebuilt from the stored root and current folder before loading,
-    /// so the restored selection lands in the right column.
-    /// </summary>
-    private async Task Restore(BrowserTab t,Location location){if(t==null||location==null||location.Current==null||!Directory.Exists(location.Current)){await NewTab(null);return;}t.Current=location.Current;t.Roots=roots(location.Root,location.Current);t.RebuildColumns();await t.Load(location.Current,location.Selection);Filter(t);if(t==active){Trim(t);suppress=true;C<System.Windows.Controls.TextBox>("SearchBox").Text=t.Query;suppress=false;StartFolderSummaries(t);}}
-    /// <summary>
     /// The current location is pushed onto the opposite stack before the pop, so Back followed by
     /// Forward returns to the same place. With an empty source stack nothing changes.
     /// </summary>
     private async Task History(bool forward){if(active==null)return;Stack<Location> source=forward?active.Forward:active.Back,target=forward?active.Back:active.Forward;if(source.Count==0)return;target.Push(Snapshot(active));await Restore(active,source.Pop());}
     private void Up(){if(active==null||active.Current==null)return;DirectoryInfo parent=Directory.GetParent(active.Current);if(parent!=null)Run(delegate{return Go(active,parent.FullName,true);});}
-    /// <summary>
-    /// On the home page Current is null, so the root is reloaded; that is null too, which reloads
-    /// home.
-    /// </summary>
-    private async Task Refresh(){if(active==null)return;string selected=active.Current,root=active.Root;await Go(active,selected==null?root:selected,false);}
   }
 }

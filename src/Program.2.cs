@@ -21,7 +21,7 @@ namespace ExplorerColumns {
             // Ctrl+Shift+Tab steps back by adding Count-1 instead of subtracting 1, which keeps
             // the modulo non-negative; with 3 tabs at index 0 it gives (0+2)%3 = 2.
             if(ctrl&&key==Key.T)action=()=>Run(()=>NewTab(null)); else if(ctrl&&key==Key.W)action=()=>CloseTab(active); else if(ctrl&&key==Key.Tab)action=()=>{int i=tabs.IndexOf(active);Switch(tabs[(i+(shift?tabs.Count-1:1))%tabs.Count]);}; else if((ctrl&&key==Key.L)||(alt&&key==Key.D))action=EditAddress; else if(ctrl&&key==Key.F)action=()=>{C<TextBox>("SearchBox").Focus();C<TextBox>("SearchBox").SelectAll();};
-            else if(alt&&key==Key.Left)action=()=>Run(()=>History(false)); else if(alt&&key==Key.Right)action=()=>Run(()=>History(true)); else if(alt&&key==Key.Up)action=Up; else if(key==Key.F5)action=()=>Run(Refresh); else if(!(Keyboard.FocusedElement is TextBox)&&!C<Grid>("DocumentPreview").IsKeyboardFocusWithin){
+            else if(alt&&key==Key.Left)action=()=>Run(()=>MoveHistory(false)); else if(alt&&key==Key.Right)action=()=>Run(()=>MoveHistory(true)); else if(alt&&key==Key.Up)action=Up; else if(key==Key.F5)action=()=>Run(Refresh); else if(!(Keyboard.FocusedElement is TextBox)&&!C<Grid>("DocumentPreview").IsKeyboardFocusWithin){
                 if(ctrl&&key==Key.A)action=SelectAllFiles; else if(ctrl&&key==Key.C)action=()=>Copy(false); else if(ctrl&&key==Key.X)action=()=>Copy(true); else if(ctrl&&key==Key.V)action=Paste;
                 else if(ctrl&&shift&&key==Key.N)action=NewFolder; else if(key==Key.F2)action=Rename; else if(key==Key.Delete)action=Delete; else if(key==Key.Return)action=OpenSelected; else if(key==Key.Right&&active!=null&&active.ViewMode==0&&Selected()!=null&&Selected().Directory)action=OpenSelected; }
             // Only a recognised shortcut marks the event handled, so every other key still reaches
@@ -56,7 +56,7 @@ namespace ExplorerColumns {
         {
             // Menus from a background tab, or while busy, are ignored so the command never runs
             // against a column the user is not looking at.
-            if (busy || tab != active) return; tab.ActiveColumn = col; List<Entry> selected = Selection();
+            if (busy || tab != active) return; tab.ActiveColumn = col; var selected = Selection();
             System.Windows.Interop.HwndSource source = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(W).Handle);
             bool shown = false, custom = false;
             using (ShellMenu menu = new ShellMenu(source.Handle, col.Path, selected.Select(x => x.Path).ToArray(), (Keyboard.Modifiers & ModifierKeys.Shift) != 0, Clipboard.ContainsFileDropList()))
@@ -64,6 +64,25 @@ namespace ExplorerColumns {
             // A refresh follows only a shell command; a command handled by TryCustomCommand
             // reports custom=true and skips the reload.
             if (shown && !custom) Run(Refresh);
+        }
+        /// <summary>
+        /// Runs the app's own verbs that ShellMenu adds to a folder-background menu, in that
+        /// column's folder, and reports them as custom so the shell runs nothing and no second
+        /// refresh follows; any other verb is left to the shell.
+        /// </summary>
+        bool TryCustomCommand(string verb, ModernColumn column, Action<bool> reportCustom, out string folder)
+        {
+            folder = column.Path;
+            if (verb == "app.refresh") Run(Refresh);
+            else if (verb == "app.paste") PasteInto(folder);
+            else if (verb == "app.newfolder")
+            {
+                string name = Prompt("新建文件夹", "新建文件夹");
+                if (name != null) { string path = Files.CreateFolder(folder, name); Run(async () => { await Refresh(); SelectPath(path); }); }
+            }
+            else { folder = null; return false; }
+            reportCustom(true);
+            return true;
         }
         void BindNativeMenu(BrowserTab tab, ModernColumn col)
         {
