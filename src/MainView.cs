@@ -42,7 +42,7 @@ namespace ExplorerColumns
             BackColor = WindowsAppearance.Surface;
             ForeColor = WindowsAppearance.Text;
 
-            var toolbar = new ToolStrip { BackColor = WindowsAppearance.Toolbar, GripStyle = ToolStripGripStyle.Hidden };
+            var toolbar = new ToolStrip { BackColor = WindowsAppearance.Toolbar, GripStyle = ToolStripGripStyle.Hidden, RenderMode = ToolStripRenderMode.System };
             toolbar.Items.Add(new ToolStripButton("↑ 上一级", null, delegate { Up(); }) { ToolTipText = "打开上一级文件夹" });
             toolbar.Items.Add(new ToolStripButton("刷新", null, delegate { Reload(); }));
             hiddenButton = new ToolStripButton("显示隐藏项目") { CheckOnClick = true };

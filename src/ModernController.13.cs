@@ -203,6 +203,7 @@ namespace ExplorerColumns
             await Capture(IOPath.Combine(output, "details-narrow.png"));
             W.Width = 1440;
             check(File.Exists(IOPath.Combine(root, "\u6587\u4ef62.txt")), "view changes preserve source files");
+            File.WriteAllLines(IOPath.Combine(output, "views-result.txt"), log);
             W.Close();
         }
     }

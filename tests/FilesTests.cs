@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -7,9 +8,122 @@ namespace ExplorerColumns.Tests
     public class FilesTests
     {
         [Fact]
-        public void Smoke()
+        public void ReadListsFoldersFirstThenByNameAndLeavesOutHiddenItems()
         {
-            Assert.Equal("1 MB", Files.SizeText(1024L * 1024));
+            using (var temp = new TempFolder())
+            {
+                temp.File("b.txt", 3);
+                temp.Folder("z 文件夹");
+                temp.File("A.txt");
+                temp.Folder("m");
+                temp.File(".hidden");
+                var visible = Files.Read(temp.Path, false, CancellationToken.None);
+                Assert.Equal(new[] { "m", "z 文件夹", "A.txt", "b.txt" }, visible.Select(e => e.Name));
+                Assert.True(visible[0].Directory && !visible[2].Directory);
+                Assert.Equal(3, visible[3].Size);
+                Assert.Equal(Path.Combine(temp.Path, "b.txt"), visible[3].Path);
+                Assert.Equal(5, Files.Read(temp.Path, true, CancellationToken.None).Count);
+                Assert.Empty(Files.Read(temp.Folder("空"), false, CancellationToken.None));
+            }
+        }
+
+        [Fact]
+        public void ReadChecksTheTokenBeforeItReads()
+        {
+            var cancelled = new CancellationTokenSource();
+            cancelled.Cancel();
+            // The folder does not exist: a read that touched it would fail another way.
+            Assert.ThrowsAny<System.OperationCanceledException>(() => Files.Read("/no/such/folder", true, cancelled.Token));
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("   ")]
+        [InlineData(".")]
+        [InlineData("..")]
+        [InlineData("a/b")]
+        [InlineData("a\\b")]
+        [InlineData("a:b")]
+        [InlineData("a*b")]
+        [InlineData("a?b")]
+        [InlineData("a\"b")]
+        [InlineData("a<b")]
+        [InlineData("a>b")]
+        [InlineData("a|b")]
+        [InlineData("a\tb")]
+        [InlineData("bad.")]
+        [InlineData("bad ")]
+        [InlineData("CON")]
+        [InlineData("con")]
+        [InlineData("nul.txt")]
+        [InlineData("Prn.tar.gz")]
+        [InlineData("AUX")]
+        [InlineData("COM1")]
+        [InlineData("lpt9.log")]
+        public void ValidNameRefusesWindowsInvalidAndReservedNames(string name)
+        {
+            Assert.False(Files.ValidName(name));
+        }
+
+        [Theory]
+        [InlineData("正常文件夹")]
+        [InlineData("report.final.docx")]
+        [InlineData(".gitignore")]
+        [InlineData("COM0")]
+        [InlineData("CONSOLE")]
+        [InlineData("LPT10")]
+        public void ValidNameTakesOrdinaryNames(string name)
+        {
+            Assert.True(Files.ValidName(name));
+        }
+
+        [Theory]
+        [InlineData(0L, "0 B")]
+        [InlineData(1023L, "1023 B")]
+        [InlineData(1024L, "1 KB")]
+        [InlineData(1536L, "1.5 KB")]
+        [InlineData(1024L * 1024, "1 MB")]
+        [InlineData(5L * 1024 * 1024 * 1024, "5 GB")]
+        [InlineData(1024L * 1024 * 1024 * 1024 * 2048, "2048 TB")]
+        public void SizeTextStepsBy1024(long bytes, string text)
+        {
+            Assert.Equal(text, Files.SizeText(bytes));
+        }
+
+        [Fact]
+        public void CreateFolderRefusesInvalidAndTakenNames()
+        {
+            using (var temp = new TempFolder())
+            {
+                string created = Files.CreateFolder(temp.Path, "新建文件夹");
+                Assert.True(Directory.Exists(created));
+                Assert.Equal(Path.Combine(temp.Path, "新建文件夹"), created);
+                Assert.Throws<IOException>(() => Files.CreateFolder(temp.Path, "CON"));
+                Assert.Throws<IOException>(() => Files.CreateFolder(temp.Path, "新建文件夹"));
+                temp.File("taken");
+                Assert.Throws<IOException>(() => Files.CreateFolder(temp.Path, "taken"));
+            }
+        }
+
+        [Fact]
+        public void RenameItemMovesFilesAndFoldersAndRefusesCollisions()
+        {
+            using (var temp = new TempFolder())
+            {
+                string note = temp.File("说明.txt", 7);
+                string renamed = Files.RenameItem(new Entry { Path = note }, "重命名.txt");
+                Assert.Equal(Path.Combine(temp.Path, "重命名.txt"), renamed);
+                Assert.True(File.Exists(renamed) && !File.Exists(note));
+                string folder = temp.Folder("旧");
+                File.WriteAllText(Path.Combine(folder, "inside.txt"), "x");
+                string moved = Files.RenameItem(new Entry { Path = folder, Directory = true }, "新");
+                Assert.True(File.Exists(Path.Combine(moved, "inside.txt")) && !Directory.Exists(folder));
+
+                Assert.Throws<IOException>(() => Files.RenameItem(new Entry { Path = renamed }, "重命名.txt"));
+                Assert.Throws<IOException>(() => Files.RenameItem(new Entry { Path = renamed }, "新"));
+                Assert.Throws<IOException>(() => Files.RenameItem(new Entry { Path = renamed }, "a|b"));
+                Assert.True(File.Exists(renamed));
+            }
         }
     }
 }
