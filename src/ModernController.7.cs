@@ -33,7 +33,9 @@ div.DragDelta+=(s,e)=>{col.View.Width=Math.Max(120,Math.Min(600,col.View.Width+e
 col.View.Children.Add(div);col.Title=title;col.Divider=div;
 ConfigureColumnView(t,col);
 t.Columns.Add(col);t.Strip.Children.Add(col.View);ApplyViewLayout(t);
-col.List.SelectionChanged+=async(s,e)=>await Select(t,col,true);
+// A click opens the selected folder's column; changes made in code under suppress (sorting,
+// filtering, restoring a selection) run Select themselves or not at all.
+col.List.SelectionChanged+=async(s,e)=>{if(!suppress)await Select(t,col,true);};
 // Right-click selects the row under the pointer first, so the context menu acts on that row.
 col.List.PreviewMouseRightButtonDown+=(s,e)=>{var item=Ancestor<ListBoxItem>((DependencyObject)e.OriginalSource);if(item!=null){col.List.SelectedItem=item.DataContext;item.Focus();}};
 col.List.MouseDoubleClick+=OpenSelected;BindNativeMenu(t,col);
