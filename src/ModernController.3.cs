@@ -199,8 +199,8 @@ namespace ExplorerColumns
         }
 
         /// <summary>
-        /// Only direct Button children and Buttons that sit directly in an Expander's StackPanel
-        /// are returned. Deeper nesting is not searched.
+        /// Only direct Button children and Buttons that sit directly in a StackPanel of the panel
+        /// or in an Expander's StackPanel are returned. Deeper nesting is not searched.
         /// </summary>
         static IEnumerable<Button> NavigationButtons(Panel panel)
         {
@@ -209,7 +209,7 @@ namespace ExplorerColumns
                 Button navigation = item as Button;
                 if (navigation != null) yield return navigation;
                 Expander nested = item as Expander;
-                StackPanel owner = nested == null ? null : nested.Content as StackPanel;
+                StackPanel owner = nested == null ? item as StackPanel : nested.Content as StackPanel;
                 if (owner == null) continue;
                 foreach (object child in owner.Children)
                 {

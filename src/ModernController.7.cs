@@ -28,16 +28,14 @@ var tpl=new ControlTemplate(typeof(Thumb));var root=new FrameworkElementFactory(
 var line=new FrameworkElementFactory(typeof(Border));line.SetValue(FrameworkElement.WidthProperty,1.0);line.SetValue(FrameworkElement.HorizontalAlignmentProperty,HorizontalAlignment.Center);line.SetResourceReference(Border.BackgroundProperty,"Line");
 root.AppendChild(line);tpl.VisualTree=root;div.Template=tpl;
 Grid.SetColumn(div,1);Grid.SetRowSpan(div,3);
-// Divider drags keep the column width between 120 and 600 and save the layout.
-div.DragDelta+=(s,e)=>{col.View.Width=Math.Max(120,Math.Min(600,col.View.Width+e.HorizontalChange));Remember(t);};
+// Divider drags keep the column width between 120 and 600 and lay the columns out again.
+div.DragDelta+=(s,e)=>{col.ColumnWidth=Math.Max(120,Math.Min(600,col.ColumnWidth+e.HorizontalChange));ApplyViewLayout(t);};
 col.View.Children.Add(div);col.Title=title;col.Divider=div;
 ConfigureColumnView(t,col);
 t.Columns.Add(col);t.Strip.Children.Add(col.View);ApplyViewLayout(t);
 // A click opens the selected folder's column; changes made in code under suppress (sorting,
 // filtering, restoring a selection) run Select themselves or not at all.
 col.List.SelectionChanged+=async(s,e)=>{if(!suppress)await Select(t,col,true);};
-// Right-click selects the row under the pointer first, so the context menu acts on that row.
-col.List.PreviewMouseRightButtonDown+=(s,e)=>{var item=Ancestor<ListBoxItem>((DependencyObject)e.OriginalSource);if(item!=null){col.List.SelectedItem=item.DataContext;item.Focus();}};
 col.List.MouseDoubleClick+=OpenSelected;BindNativeMenu(t,col);
 BindFileDragDrop(t,col);
 // Only the rightmost column takes over as active and refreshes the preview when it gains focus.

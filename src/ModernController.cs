@@ -99,7 +99,7 @@ namespace ExplorerColumns {
     /// </summary>
     private void LoadSettings(){if(testing)return;try{string[] values=File.ReadAllLines(Path.Combine(settings,"appearance.txt"));if(values.Length>0&&new[]{"system","light","dark"}.Contains(values[0]))theme=values[0];if(values.Length>1)previewShown=values[1]!="hidden";LoadBrowserPreferences(values);}catch{}}
     private void SaveSettings(){if(testing)return;try{Directory.CreateDirectory(settings);File.WriteAllLines(Path.Combine(settings,"appearance.txt"),BrowserPreferences());if(active!=null&&!String.IsNullOrEmpty(active.Current))File.WriteAllText(Path.Combine(settings,"last-folder.txt"),active.Current,Encoding.UTF8);}catch{}}
-    internal async Task Start(string path){active=new BrowserTab();tabs.Add(active);C<System.Windows.Controls.ContentControl>("PageHost").Content=active.Page;WireTab(active);Switch(active);await Go(active,String.IsNullOrEmpty(path)?LastFolder():path,false);}
+    internal async Task Start(string path){await Navigate(String.IsNullOrEmpty(path)?(testing?null:LastFolder()):path);}
     private void Wire(){
       // The 39 pixels left over hold the new-tab button beside the scrolling strip; Math.Max keeps
       // the width from going negative while the host is still being laid out.

@@ -67,14 +67,16 @@ namespace ExplorerColumns {
         }
         /// <summary>
         /// Runs the app's own verbs that ShellMenu adds to a folder-background menu, in that
-        /// column's folder, and reports them as custom so the shell runs nothing and no second
-        /// refresh follows; any other verb is left to the shell.
+        /// column's folder, and the shell's "rename" on that column's selection (the menu is
+        /// queried with CMF_CANRENAME, so the host renames), and reports them as custom so the
+        /// shell runs nothing and no second refresh follows; any other verb is left to the shell.
         /// </summary>
         bool TryCustomCommand(string verb, ModernColumn column, Action<bool> reportCustom, out string folder)
         {
             folder = column.Path;
             if (verb == "app.refresh") Run(Refresh);
             else if (verb == "app.paste") PasteInto(folder);
+            else if (verb == "rename") Rename();
             else if (verb == "app.newfolder")
             {
                 string name = Prompt("新建文件夹", "新建文件夹");
