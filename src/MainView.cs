@@ -94,8 +94,10 @@ namespace ExplorerColumns
             list.SelectedIndexChanged += delegate { if (!filling) Selected(column); };
             list.DoubleClick += delegate { OpenFile(list.SelectedItem as Entry); };
             Columns.Add(column);
-            strip.Controls.Add(list);
+            // The height is set before the list joins the strip: Mono's ListBox keeps laying its rows
+            // out for the height it was added with.
             Fit(list);
+            strip.Controls.Add(list);
             strip.ScrollControlIntoView(list);
             status.Text = folder;
             Fill(column, null);
