@@ -184,13 +184,14 @@ namespace ExplorerColumns
                     // OnLoad decodes everything inside EndInit, so the stream can be disposed when
                     // the using block ends. Freeze makes the bitmap usable from other threads.
                     image.CacheOption = BitmapCacheOption.OnLoad;
-                    // Decoding straight to 900 pixels wide bounds the memory a very large picture
-                    // can take.
-                    image.DecodePixelWidth = 900;
+                    // Decoding straight to at most 900 pixels wide bounds the memory a very large
+                    // picture can take; a narrower picture keeps its own width.
+                    image.DecodePixelWidth = Math.Min(900, BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0].PixelWidth);
+                    stream.Position = 0;
                     image.StreamSource = stream;
                     image.EndInit();
                     image.Freeze();
-                    return new Image { Source = image, Stretch = Stretch.Uniform, MaxHeight = 650, Margin = new Thickness(0, 8, 0, 8) };
+                    return new Image { Source = image, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly, MaxHeight = 650, Margin = new Thickness(0, 8, 0, 8) };
                 }
             }
             catch (NotSupportedException)

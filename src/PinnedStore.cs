@@ -23,6 +23,10 @@ internal static class PinnedStore {
     // above, so the result never depends on the process's current directory.
     string full=System.IO.Path.GetFullPath(path.Replace('/', '\\'));
     string root=System.IO.Path.GetPathRoot(full);
+    // A single leading backslash or a drive letter with no backslash after it is rooted, yet
+    // GetFullPath fills in the current drive or directory and so changes its root.
+    if (!string.Equals(root, System.IO.Path.GetPathRoot(path.Replace('/', '\\')), StringComparison.OrdinalIgnoreCase))
+      throw new System.IO.IOException("请选择完整的文件夹路径。");
     // A drive root such as C:\ keeps its trailing backslash, since trimming it would give C:,
     // which means the drive's current directory. Other paths lose the trailing backslash so that
     // equal folders compare equal as strings.
