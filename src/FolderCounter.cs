@@ -58,7 +58,7 @@ internal static class FolderCounter {
           }
           // Progress is reported at most every 350 ms, and only while entries are being
           // enumerated.
-          if (progress!=null && timer.ElapsedMilliseconds>=350) {
+          if (progress!=null && timer.ElapsedMilliseconds>=FolderTotals.IntervalMs) {
             progress(totals.Copy()); timer.Restart();
           }
         }

@@ -183,17 +183,9 @@ namespace ExplorerColumns
                 Window w;
                 // If the embedded resource is missing, the stream is null and Load throws. The
                 // outer handler then records or shows that failure.
-                Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Modern.xaml");
-                try
+                using (Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Modern.xaml"))
                 {
                     w = (Window)System.Windows.Markup.XamlReader.Load(stream);
-                }
-                finally
-                {
-                    if (stream != null)
-                    {
-                        stream.Dispose();
-                    }
                 }
 
                 ModernController controller = new ModernController(w, verification != null);

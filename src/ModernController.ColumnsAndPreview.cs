@@ -16,7 +16,7 @@ using WinForms = System.Windows.Forms;
 namespace ExplorerColumns{internal sealed partial class ModernController{
 async Task<ModernColumn> AddColumn(BrowserTab t,string path){
 var col=new ModernColumn{Path=path};
-col.View.Width=232;col.View.Height=Math.Max(160,t.Scroll.ActualHeight-18);
+col.View.Width=col.ColumnWidth;col.View.Height=Math.Max(160,t.Scroll.ActualHeight-18);
 col.View.ColumnDefinitions.Add(new ColumnDefinition());col.View.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(4)});
 col.View.RowDefinitions.Add(new RowDefinition{Height=new GridLength(38)});col.View.RowDefinitions.Add(new RowDefinition());col.View.RowDefinitions.Add(new RowDefinition{Height=new GridLength(28)});
 var title=Label(ShortName(path),12,"TextBrush");title.FontWeight=FontWeights.SemiBold;title.Margin=new Thickness(13,0,7,0);title.TextTrimming=TextTrimming.CharacterEllipsis;title.ToolTip=path;
@@ -41,14 +41,14 @@ BindFileDragDrop(t,col);
 // Only the rightmost column takes over as active and refreshes the preview when it gains focus.
 col.List.GotKeyboardFocus+=async(s,e)=>{if(t.Columns[t.Columns.Count-1]==col){t.ActiveColumn=col;UpdateActions();await Preview(col.List.SelectedItem is FileRow fr?fr.Item:null);}};
 var token=col.Cancel.Token;
-List<Entry> es;
-try{es=await Task.Run(()=>Files.Read(path,hidden,token),token);}
+List<Entry> entries;
+try{entries=await Task.Run(()=>Files.Read(path,hidden,token),token);}
 catch(OperationCanceledException){return col;}
 catch(Exception ex){col.Footer.Text="无法读取此位置";col.Footer.ToolTip=ex.Message;if(active==t)C<TextBlock>("StatusText").Text=ex.Message;return col;}
-// The column may have been cancelled or its tab closed while Files.Load ran on the pool; the
+// The column may have been cancelled or its tab closed while Files.Read ran on the pool; the
 // partly built column is returned without rows.
 if(token.IsCancellationRequested||t.Closed)return col;
-col.All=es.Select(Row).ToList();Sort(col);col.Footer.Text=$"{col.All.Count} 个项目";
+col.All=entries.Select(Row).ToList();Sort(col);col.Footer.Text=$"{col.All.Count} 个项目";
 Run(async()=>await LoadThumbs(col));
 return col;}
 
@@ -60,14 +60,14 @@ return col;}
 async Task LoadThumbs(ModernColumn col){foreach(var row in col.All.Where(r=>!r.Item.Directory&&imageExtensions.Contains(Path.GetExtension(r.Item.Path).ToLowerInvariant())&&r.Item.Size<=40*1024*1024).Take(100)){if(col.Cancel.IsCancellationRequested||closing)return;try{var img=await Task.Run(()=>{using var fs=new FileStream(row.Item.Path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete);var bi=new BitmapImage();bi.BeginInit();bi.CacheOption=BitmapCacheOption.OnLoad;bi.DecodePixelWidth=64;bi.StreamSource=fs;bi.EndInit();bi.Freeze();return bi;});
 // Cancellation is checked again after decoding so a closed column or app never receives icons.
 if(col.Cancel.IsCancellationRequested||closing)return;row.Icon=img;}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or NotSupportedException or System.Runtime.InteropServices.COMException or ArgumentException){}}}
-async Task Select(BrowserTab t,ModernColumn col,bool navigateFolder=false){if(busy||t.Rebuilding)return;t.ActiveColumn=col;var omitted=col.List.SelectedItems.Cast<FileRow>().ToList();var i=t.Columns.IndexOf(col);if(i<0)return;
+async Task Select(BrowserTab t,ModernColumn col,bool navigateFolder=false){if(busy||t.Rebuilding)return;t.ActiveColumn=col;var selected=col.List.SelectedItems.Cast<FileRow>().ToList();var i=t.Columns.IndexOf(col);if(i<0)return;
 // Any view mode other than 0 shows no cascade of columns, so selection only updates the preview
 // and actions.
-if(t.ViewMode!=0){UpdateActions();await Preview(omitted.Count==1?omitted[0].Item:null) ;return;}
+if(t.ViewMode!=0){UpdateActions();await Preview(selected.Count==1?selected[0].Item:null) ;return;}
 // Reselecting a folder whose column is already open to the right only refreshes the preview
 // instead of rebuilding the columns. Ctrl or Shift means a multi-selection gesture, so no folder
 // is opened.
-if(navigateFolder&&omitted.Count==1&&omitted[0].Item.Directory&&(Keyboard.Modifiers&(ModifierKeys.Control|ModifierKeys.Shift))==0){var row=omitted[0];if(t.Columns.Count>i+1&&Same(t.Columns[i+1].Path,row.Item.Path)){await Preview(row.Item);UpdateActions();return;}
+if(navigateFolder&&selected.Count==1&&selected[0].Item.Directory&&(Keyboard.Modifiers&(ModifierKeys.Control|ModifierKeys.Shift))==0){var row=selected[0];if(t.Columns.Count>i+1&&Same(t.Columns[i+1].Path,row.Item.Path)){await Preview(row.Item);UpdateActions();return;}
 // The version captured here lets the code after AddColumn bail out if another navigation or clear
 // happened while the column was loading.
 Remember(t);var version=++t.Version;t.Clear(i+1);t.Current=row.Item.Path;t.Query="";suppress=true;C<TextBox>("SearchBox").Text="";suppress=false;UpdateChrome();await Preview(row.Item);await AddColumn(t,row.Item.Path);if(t.Version!=version||t.Closed)return;UpdateChrome();
@@ -75,7 +75,7 @@ if(t.ViewMode==0)t.Scroll.ScrollToRightEnd();else t.Scroll.ScrollToLeftEnd();ret
 // Clicking a non-folder, or several rows, drops every column right of this one; the version bump
 // invalidates pending AddColumn work for those columns.
 if(t.Columns.Count>i+1){Remember(t);t.Version++;t.Clear(i+1);}
-t.Current=col.Path;UpdateChrome();await Preview(omitted.Count==1?omitted[0].Item:null);}
+t.Current=col.Path;UpdateChrome();await Preview(selected.Count==1?selected[0].Item:null);}
 
 /// <summary>
 /// Each call bumps previewVersion; async steps below compare against it so a slower earlier preview

@@ -66,8 +66,8 @@ namespace ExplorerColumns {
             if (active.Current==null) { box.Children.Add(Button("⌂  主页",EditAddress)); C<Border>("AddressBorder").ToolTip="输入文件夹路径 (Ctrl+L / Alt+D)"; return; }
             // The path is split into cumulative crumbs. For example, "C:\a\b" gives "C:\", "C:\a"
             // and "C:\a\b".
-            string root=Path.GetPathRoot(active.Current); var parts=new List<string>{ root }; string pathSoFar=root; string r = active.Current.Substring(root.Length);
-            foreach (string name in r.Split(new[]{'\\'},StringSplitOptions.RemoveEmptyEntries)) { pathSoFar=Path.Combine(pathSoFar,name); parts.Add(pathSoFar); }
+            string root=Path.GetPathRoot(active.Current); var parts=new List<string>{ root }; string pathSoFar=root; string rest = active.Current.Substring(root.Length);
+            foreach (string name in rest.Split(new[]{'\\'},StringSplitOptions.RemoveEmptyEntries)) { pathSoFar=Path.Combine(pathSoFar,name); parts.Add(pathSoFar); }
             // Clicking the crumb for the current folder edits the address. Any other crumb
             // navigates there.
             foreach (string path in parts) { string p=path; var b=Button(ShortName(p),()=>{ if (Same(p,active.Current)) EditAddress(); else Run(()=>Go(active,p,true)); }); b.Padding=new Thickness(8,5,8,5); b.ToolTip=p; box.Children.Add(b); box.Children.Add(Label("›",14,"Secondary")); }

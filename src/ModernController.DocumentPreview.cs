@@ -26,7 +26,6 @@ using Button = System.Windows.Controls.Button;
 using Grid = System.Windows.Controls.Grid;
 namespace ExplorerColumns {
     internal sealed partial class ModernController {
-        // BEGIN MODERN UI
         private async Task Pick(BrowserTab tab, int index, string path) { var col = tab.Columns[index]; var item = col.All.Single(x => Same(x.Item.Path, path)); suppress = true; col.List.SelectedItems.Clear(); col.List.SelectedItem = item; suppress = false; await Select(tab, col, true); }
         /// <summary>
         /// Waits briefly and forces a layout pass so the render reflects the current state; the
@@ -55,6 +54,5 @@ namespace ExplorerColumns {
         { OfficePackage package=null; try{ package=await Task.Run(()=>OfficePackage.Open(path)); if(version!=previewVersion||closing){package.Dispose();return;} officePackage=package; if(new[]{".xlsx",".xlsm",".xltx"}.Contains(ext)){host.Content=package.Excel();note.Text="只读阅读 · 可切换工作表 · 每表最多 2000 行、60 列；公式显示保存的结果。";} else if(new[]{".pptx",".pptm",".ppsx"}.Contains(ext)){host.Content=package.PowerPoint();note.Text="只读阅读 · 可切换幻灯片 · 显示文字和图片，复杂排版以原应用为准。";} else {host.Content=package.Word(); note.Text="只读阅读 · 支持正文、表格和图片；复杂排版以原应用为准。";}
                 AutomationProperties.SetHelpText(host,note.Text); note.Visibility=System.Windows.Visibility.Collapsed; DocumentStatus="内置 Office 阅读已加载"; }
             catch(Exception ex){ if(version!=previewVersion)return; DocumentNote(note,"无法阅读此文件："+ex.Message+" 可双击文件使用默认应用打开。",true); DocumentStatus=note.Text; if(package!=null){package.Dispose();if(officePackage==package)officePackage=null;} } }
-        // END MODERN UI
     }
 }

@@ -58,27 +58,27 @@ internal sealed partial class ModernController
         t.ViewMode = defaultViewMode;
         BindFileSelection(t);
         t.Scroll.SizeChanged += (_, _) => ApplyViewLayout(t);
-        new er(this, t);
+        new RectangleSelection(this, t);
     }
 
-    private async Task Go(BrowserTab t, string? p, bool r)
+    private async Task Go(BrowserTab t, string? path, bool remember)
     {
         if (t is null || t.Closed || busy) return;
-        if (p is not null)
+        if (path is not null)
         {
-            p = Path.GetFullPath(p);
-            if (!Directory.Exists(p)) throw new DirectoryNotFoundException("文件夹不存在或暂时无法访问：\n" + p);
+            path = Path.GetFullPath(path);
+            if (!Directory.Exists(path)) throw new DirectoryNotFoundException("文件夹不存在或暂时无法访问：\n" + path);
         }
-        // r controls whether the tab's current location is recorded in history before moving.
-        if (r) Remember(t);
-        await Restore(t, new Location { Root = p, Current = p });
+        // remember controls whether the tab's current location is recorded in history before moving.
+        if (remember) Remember(t);
+        await Restore(t, new Location { Root = path, Current = path });
     }
 
     private async Task Restore(BrowserTab t, Location l)
     {
         // Each rebuild takes a new version number. Any older Restore still awaiting AddColumn sees
         // the mismatch and stops, so only the latest rebuild adds columns.
-        var v = ++t.Version;
+        var version = ++t.Version;
         t.Rebuilding = true;
         t.Clear(0);
         t.Root = l.Root;
@@ -99,7 +99,7 @@ internal sealed partial class ModernController
             while (next is not null)
             {
                 var col = await AddColumn(t, next);
-                if (t.Version != v || t.Closed) return;
+                if (t.Version != version || t.Closed) return;
                 string? need = null;
                 // The loop walks from the root down to the current folder, one column per folder.
                 // For example, with next "C:\A" and Current "C:\A\B\C", rest is "B\C" and need
@@ -125,7 +125,7 @@ internal sealed partial class ModernController
         {
             // Only the rebuild that still owns the version clears Rebuilding and resets scrolling.
             // A superseded one leaves the tab to the newer rebuild.
-            if (t.Version == v)
+            if (t.Version == version)
             {
                 t.Rebuilding = false;
                 if (ReferenceEquals(active, t)) UpdateChrome();
@@ -135,7 +135,7 @@ internal sealed partial class ModernController
                 else t.Scroll.ScrollToLeftEnd();
             }
         }
-        if (t.Version == v && ReferenceEquals(active, t)) await Preview(Selected());
+        if (t.Version == version && ReferenceEquals(active, t)) await Preview(Selected());
     }
 
     private void OpenSelected(object s, MouseButtonEventArgs e)
@@ -148,7 +148,7 @@ internal sealed partial class ModernController
     /// <summary>
     /// True only when the library returns an icon and that icon is frozen.
     /// </summary>
-    private bool IconFrozen(string k) => LibraryIcon(k) is not null && LibraryIcon(k).IsFrozen;
+    private bool IconFrozen(string key) => LibraryIcon(key) is not null && LibraryIcon(key).IsFrozen;
 
     private string PlaceIcon(KeyValuePair<string, string> p) => DefaultPlaceIcon(p.Value);
 

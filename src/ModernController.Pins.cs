@@ -142,8 +142,8 @@ namespace ExplorerColumns {
         {
             // The internal pin-drag format takes priority over a shell file drop; any other
             // payload yields an empty array.
-            object data2 = data.GetDataPresent(FolderPinDragFormat) ? data.GetData(FolderPinDragFormat) : data.GetData(DataFormats.FileDrop);
-            return data2 as string[] ?? new string[0];
+            object payload = data.GetDataPresent(FolderPinDragFormat) ? data.GetData(FolderPinDragFormat) : data.GetData(DataFormats.FileDrop);
+            return payload as string[] ?? new string[0];
         }
         private void LoadPinnedPlaces()
         {

@@ -31,10 +31,9 @@ namespace ExplorerColumns
                 // Skips the 7-character "custom:" prefix, leaving the id used as the PNG file name
                 // in the assets folder.
                 string id = key.Substring(7);
-                Guid eachId;
                 // Requiring exactly 32 characters that parse as an "N" GUID keeps the id to hex
                 // digits only, so a saved key cannot point the file path outside iconAssetsFolder.
-                if (id.Length != 32 || !Guid.TryParseExact(id, "N", out eachId) ||
+                if (id.Length != 32 || !Guid.TryParseExact(id, "N", out _) ||
                     iconAssetsFolder == null) return null;
                 try
                 {

@@ -4,18 +4,18 @@ namespace ExplorerColumns{sealed partial class ModernController{
 /// Box selection over a tab's columns, also from the empty area right of the last column: it starts
 /// past the drag threshold, Ctrl or Shift add to the selection, and the list scrolls near its edges.
 /// </summary>
-private sealed partial class er{
-readonly ModernController apm;readonly BrowserTab tab;
+private sealed partial class RectangleSelection{
+readonly ModernController controller;readonly BrowserTab tab;
 ModernColumn column;ScrollViewer scroll;AdornerLayer layer;SelectionRectangle rectangle;
 readonly System.Windows.Threading.DispatcherTimer timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(45)};
 HashSet<FileRow>initial=new HashSet<FileRow>();readonly Dictionary<FileRow,Rect>bounds=new Dictionary<FileRow,Rect>();
 Point anchor,origin;bool started,ending,additive;
 readonly Action<bool>finish;readonly Action update;
-internal er(ModernController apm,BrowserTab tab){this.apm=apm;this.tab=tab;finish=EndSelection;update=UpdateSelection;
+internal RectangleSelection(ModernController controller,BrowserTab tab){this.controller=controller;this.tab=tab;finish=EndSelection;update=UpdateSelection;
 tab.Scroll.PreviewMouseLeftButtonDown+=OnMouseDown;tab.Scroll.PreviewMouseMove+=OnMouseMove;tab.Scroll.PreviewMouseLeftButtonUp+=OnMouseUp;tab.Scroll.PreviewKeyDown+=OnKeyDown;
 tab.Scroll.LostMouseCapture+=OnLostCapture;tab.Scroll.Unloaded+=OnUnloaded;timer.Tick+=OnTick;}
 }
-private sealed partial class er{
+private sealed partial class RectangleSelection{
 /// <summary>
 /// The ending flag stops re-entry, since releasing mouse capture raises LostMouseCapture, which
 /// would call finish again.
@@ -24,15 +24,15 @@ public void EndSelection(bool cancel){if(column==null||ending)return;ending=true
 // Escape restores the selection captured at mouse-down, dropping rows no longer in the list;
 // suppress is held so these edits raise no selection side effects, and its prior value is restored
 // so nested suppression survives.
-if(cancel){bool was=apm.suppress;apm.suppress=true;try{selectedColumn.List.SelectedItems.Clear();foreach(FileRow r in initial)if(selectedColumn.List.Items.Contains(r))selectedColumn.List.SelectedItems.Add(r);}finally{apm.suppress=was;}}
+if(cancel){bool was=controller.suppress;controller.suppress=true;try{selectedColumn.List.SelectedItems.Clear();foreach(FileRow r in initial)if(selectedColumn.List.Items.Contains(r))selectedColumn.List.SelectedItems.Add(r);}finally{controller.suppress=was;}}
 bounds.Clear();initial.Clear();started=false;ending=false;
 // Selection is applied only if the tab is still active, open and still holds the column; a
 // cancelled drag just refreshes actions instead of running Select.
-if(!tab.Closed&&tab==apm.active&&tab.Columns.Contains(selectedColumn)){if(cancel){apm.UpdateActions();return;}apm.Run(()=>apm.Select(tab,selectedColumn,false));}}
-public void UpdateSelection(){if(column==null)return;if(tab!=apm.active||tab.Closed||tab.Rebuilding||!tab.Columns.Contains(column)||column.Cancel.IsCancellationRequested){finish(true);return;}
+if(!tab.Closed&&tab==controller.active&&tab.Columns.Contains(selectedColumn)){if(cancel){controller.UpdateActions();return;}controller.Run(()=>controller.Select(tab,selectedColumn,false));}}
+public void UpdateSelection(){if(column==null)return;if(tab!=controller.active||tab.Closed||tab.Rebuilding||!tab.Columns.Contains(column)||column.Cancel.IsCancellationRequested){finish(true);return;}
 // Nothing is selected or drawn until the pointer moves past the system drag threshold, so a plain
 // click only clears the selection.
-Point pos=Mouse.GetPosition(tab.Scroll);if(!started){if(Math.Abs(pos.X-origin.X)<SystemParameters.MinimumHorizontalDragDistance&&Math.Abs(pos.Y-origin.Y)<SystemParameters.MinimumVerticalDragDistance)return;started=true;layer=AdornerLayer.GetAdornerLayer(tab.Scroll);if(layer!=null){rectangle=new SelectionRectangle(tab.Scroll,apm.Brush("Accent"));layer.Add(rectangle);}}
+Point pos=Mouse.GetPosition(tab.Scroll);if(!started){if(Math.Abs(pos.X-origin.X)<SystemParameters.MinimumHorizontalDragDistance&&Math.Abs(pos.Y-origin.Y)<SystemParameters.MinimumVerticalDragDistance)return;started=true;layer=AdornerLayer.GetAdornerLayer(tab.Scroll);if(layer!=null){rectangle=new SelectionRectangle(tab.Scroll,controller.Brush("Accent"));layer.Add(rectangle);}}
 // The anchor and each item's bounds are stored in content coordinates (list position plus vertical
 // offset), so rows scrolled out of view keep their rectangles and stay selectable during
 // auto-scroll.
@@ -43,20 +43,20 @@ foreach(ListBoxItem item in RealizedSelectionItems(column.List)){FileRow row=ite
 // With Ctrl or Shift held, the initial selection is kept and the rectangle adds to it; otherwise
 // only rows inside the rectangle are chosen.
 HashSet<FileRow>chosen=new HashSet<FileRow>(initial.Where(r=>additive));foreach(KeyValuePair<FileRow,Rect>pair in bounds)if(area.IntersectsWith(pair.Value))chosen.Add(pair.Key);
-bool suppressed=apm.suppress;apm.suppress=true;try{foreach(FileRow r in column.List.SelectedItems.Cast<FileRow>().ToArray())if(!chosen.Contains(r))column.List.SelectedItems.Remove(r);foreach(FileRow r in chosen)if(!column.List.SelectedItems.Contains(r))column.List.SelectedItems.Add(r);}finally{apm.suppress=suppressed;}
+bool suppressed=controller.suppress;controller.suppress=true;try{foreach(FileRow r in column.List.SelectedItems.Cast<FileRow>().ToArray())if(!chosen.Contains(r))column.List.SelectedItems.Remove(r);foreach(FileRow r in chosen)if(!column.List.SelectedItems.Contains(r))column.List.SelectedItems.Add(r);}finally{controller.suppress=suppressed;}
 // The rectangle is converted back from content coordinates to the scroll viewer by subtracting the
 // offset, e.g. an area top of 500 with offset 300 draws at 200.
-if(rectangle!=null){Point topLeft=column.List.TranslatePoint(new Point(area.Left,area.Top-offset),tab.Scroll);rectangle.Bounds=new Rect(topLeft,area.Size);rectangle.InvalidateVisual();}apm.UpdateActions();}
-public void OnMouseDown(object sender,MouseButtonEventArgs e){if(apm.busy||apm.draggingFiles||tab.Rebuilding||tab!=apm.active||tab.Columns.Count==0||e.ClickCount!=1)return;
+if(rectangle!=null){Point topLeft=column.List.TranslatePoint(new Point(area.Left,area.Top-offset),tab.Scroll);rectangle.Bounds=new Rect(topLeft,area.Size);rectangle.InvalidateVisual();}controller.UpdateActions();}
+public void OnMouseDown(object sender,MouseButtonEventArgs e){if(controller.busy||controller.draggingFiles||tab.Rebuilding||tab!=controller.active||tab.Columns.Count==0||e.ClickCount!=1)return;
 // Presses on items, scroll bars, thumbs or buttons keep their own behaviour.
-DependencyObject source=e.OriginalSource as DependencyObject;if(AddressAncestor<ListBoxItem>(source)!=null||AddressAncestor<ScrollBar>(source)!=null||AddressAncestor<Thumb>(source)!=null||AddressAncestor<ButtonBase>(source)!=null)return;
-ListBox list=AddressAncestor<ListBox>(source);ModernColumn target=list==null?tab.Columns.Last():tab.Columns.FirstOrDefault(c=>c.List==list);if(target==null||target.View.Visibility!=Visibility.Visible)return;
+DependencyObject source=e.OriginalSource as DependencyObject;if(TreeAncestor<ListBoxItem>(source)!=null||TreeAncestor<ScrollBar>(source)!=null||TreeAncestor<Thumb>(source)!=null||TreeAncestor<ButtonBase>(source)!=null)return;
+ListBox list=TreeAncestor<ListBox>(source);ModernColumn target=list==null?tab.Columns.Last():tab.Columns.FirstOrDefault(c=>c.List==list);if(target==null||target.View.Visibility!=Visibility.Visible)return;
 // A press outside any list only starts a drag in the empty area to the right of the last column.
 Point point=e.GetPosition(target.List);if(point.Y<0d||point.Y>target.List.ActualHeight||point.X<0d)return;if(list==null&&point.X<target.List.ActualWidth)return;
 e.Handled=true;column=target;scroll=FindDragScroll(column.List);tab.ActiveColumn=column;initial=new HashSet<FileRow>(column.List.SelectedItems.Cast<FileRow>());bounds.Clear();additive=(Keyboard.Modifiers&(ModifierKeys.Control|ModifierKeys.Shift))!=0;origin=e.GetPosition(tab.Scroll);anchor=point;anchor.Y+=scroll==null?0d:scroll.VerticalOffset;started=false;
-bool was=apm.suppress;apm.suppress=true;try{column.List.Focus();if(!additive)column.List.SelectedItems.Clear();}finally{apm.suppress=was;}
+bool was=controller.suppress;controller.suppress=true;try{column.List.Focus();if(!additive)column.List.SelectedItems.Clear();}finally{controller.suppress=was;}
 // Without mouse capture no drag can be tracked, so the press is cancelled straight away.
-if(!tab.Scroll.CaptureMouse()){finish(true);return;}timer.Start();apm.UpdateActions();}
+if(!tab.Scroll.CaptureMouse()){finish(true);return;}timer.Start();controller.UpdateActions();}
 public void OnMouseMove(object sender,MouseEventArgs e){if(column==null)return;e.Handled=true;if(e.LeftButton!=MouseButtonState.Pressed){finish(false);return;}update();}
 public void OnMouseUp(object sender,MouseButtonEventArgs e){if(column==null)return;e.Handled=true;update();finish(false);}
 public void OnKeyDown(object sender,KeyEventArgs e){if(column!=null&&e.Key==Key.Escape){e.Handled=true;finish(true);}}

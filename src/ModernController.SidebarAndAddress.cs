@@ -296,7 +296,7 @@ namespace ExplorerColumns
         /// parents, and finally from logical parents. The last step covers elements that are
         /// neither, such as those inside popups.
         /// </summary>
-        static T AddressAncestor<T>(DependencyObject source) where T : DependencyObject
+        static T TreeAncestor<T>(DependencyObject source) where T : DependencyObject
         {
             while (source != null)
             {
@@ -318,7 +318,7 @@ namespace ExplorerColumns
             {
                 // Clicks on a button inside the address bar, or clicks while editing is already
                 // open, keep their normal behaviour.
-                if (edit.Visibility == Visibility.Visible || AddressAncestor<ButtonBase>(e.OriginalSource as DependencyObject) != null) return;
+                if (edit.Visibility == Visibility.Visible || TreeAncestor<ButtonBase>(e.OriginalSource as DependencyObject) != null) return;
                 EditAddress();
                 e.Handled = true;
             };
@@ -329,7 +329,7 @@ namespace ExplorerColumns
                 // address border or its context menu do not, and a menu's popup is not inside the
                 // window's tree.
                 if (edit.Visibility == Visibility.Visible &&
-                    AddressAncestor<Window>(source) == W && AddressAncestor<ContextMenu>(source) == null &&
+                    TreeAncestor<Window>(source) == W && TreeAncestor<ContextMenu>(source) == null &&
                     !IsAddressSource(source))
                     HideAddress();
             };

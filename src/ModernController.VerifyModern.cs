@@ -81,8 +81,8 @@ namespace ExplorerColumns
             expect(C<System.Windows.Controls.Image>("PreviewImage").Source is BitmapSource, "image preview");
             // Opening the image with FileShare.None succeeds only if the preview holds no handle
             // on the file.
-            using (var lock1 = new FileStream(image, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                expect(lock1.Length > 0, "image preview releases source file");
+            using (var exclusive = new FileStream(image, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                expect(exclusive.Length > 0, "image preview releases source file");
             // The short delay lets pending layout finish before the screenshot is taken.
             await Task.Delay(100);
             await Capture(Path.Combine(output, "新版界面-浅色.png"));

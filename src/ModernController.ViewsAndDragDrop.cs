@@ -383,9 +383,9 @@ namespace ExplorerColumns
 
         private string FileDropTarget(ModernColumn col, DependencyObject source, out UIElement highlight)
         {
-            ListBoxItem container = AddressAncestor<ListBoxItem>(source);
+            ListBoxItem container = TreeAncestor<ListBoxItem>(source);
             FileRow row = container == null ? null : container.Content as FileRow;
-            highlight = container == null ? (UIElement)col.List : container;
+            highlight = container == null ? col.List : container;
             // A row that is a file is not a drop target (null); empty space targets the column's
             // own folder.
             if (row != null) return row.Item.Directory ? row.Item.Path : null;
@@ -402,7 +402,7 @@ namespace ExplorerColumns
                 pressed = null;
                 heldSelection = false;
                 if (busy || draggingFiles || tab.Rebuilding || e.ClickCount > 1) return;
-                ListBoxItem container = AddressAncestor<ListBoxItem>(e.OriginalSource as DependencyObject);
+                ListBoxItem container = TreeAncestor<ListBoxItem>(e.OriginalSource as DependencyObject);
                 pressed = container == null ? null : container.Content as FileRow;
                 if (pressed == null) return;
                 start = e.GetPosition(col.List);
@@ -669,8 +669,8 @@ namespace ExplorerColumns
                 DependencyObject source = e.OriginalSource as DependencyObject;
                 // Presses on items or scrollbars are left to the list; only empty space starts a
                 // box selection.
-                if (AddressAncestor<ListBoxItem>(source) != null || AddressAncestor<ScrollBar>(source) != null) return;
-                ListBox list = AddressAncestor<ListBox>(source);
+                if (TreeAncestor<ListBoxItem>(source) != null || TreeAncestor<ScrollBar>(source) != null) return;
+                ListBox list = TreeAncestor<ListBox>(source);
                 ModernColumn col = list == null ? null : tab.Columns.FirstOrDefault(c => c.List == list);
                 if (col == null || col.View.Visibility != Visibility.Visible) return;
                 ScrollViewer viewer = FindDragScroll(col.List);
