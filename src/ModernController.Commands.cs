@@ -70,7 +70,7 @@ namespace ExplorerColumns {
             foreach (string name in rest.Split(new[]{'\\'},StringSplitOptions.RemoveEmptyEntries)) { pathSoFar=Path.Combine(pathSoFar,name); parts.Add(pathSoFar); }
             // Clicking the crumb for the current folder edits the address. Any other crumb
             // navigates there.
-            foreach (string path in parts) { string p=path; var b=Button(ShortName(p),()=>{ if (Same(p,active.Current)) EditAddress(); else Run(()=>Go(active,p,true)); }); b.Padding=new Thickness(8,5,8,5); b.ToolTip=p; box.Children.Add(b); box.Children.Add(Label("›",14,"Secondary")); }
+            foreach (string p in parts) { var b=Button(ShortName(p),()=>{ if (Same(p,active.Current)) EditAddress(); else Run(()=>Go(active,p,true)); }); b.Padding=new Thickness(8,5,8,5); b.ToolTip=p; box.Children.Add(b); box.Children.Add(Label("›",14,"Secondary")); }
             C<ScrollViewer>("BreadcrumbScroll").ScrollToRightEnd();
             C<Border>("AddressBorder").ToolTip=active.Current + "\nCtrl+L 编辑地址";
         }

@@ -190,11 +190,11 @@ namespace ExplorerColumns {
 
     private void DrawTabs(){
       var strip=C<System.Windows.Controls.StackPanel>("TabStrip");strip.Children.Clear();
-      foreach(BrowserTab t in tabs){BrowserTab tab=t;var border=new System.Windows.Controls.Border{CornerRadius=new CornerRadius(7,7,0,0),Margin=new Thickness(0,0,3,0),Width=180,Height=37};Color(border,System.Windows.Controls.Border.BackgroundProperty,t==active?"Surface":"AppBg");
+      foreach(BrowserTab tab in tabs){var border=new System.Windows.Controls.Border{CornerRadius=new CornerRadius(7,7,0,0),Margin=new Thickness(0,0,3,0),Width=180,Height=37};Color(border,System.Windows.Controls.Border.BackgroundProperty,tab==active?"Surface":"AppBg");
         var grid=new Grid();grid.ColumnDefinitions.Add(new ColumnDefinition());grid.ColumnDefinitions.Add(new ColumnDefinition{Width=new GridLength(28)});
         var open=Button("",delegate{Switch(tab);});open.HorizontalContentAlignment=HorizontalAlignment.Left;var body=new StackPanel{Orientation=Orientation.Horizontal};
-        var glyph=Label(t.Current==null?"\uE80F":"\uE8B7",14,"Accent");glyph.FontFamily=new System.Windows.Media.FontFamily("Segoe MDL2 Assets");glyph.Margin=new Thickness(0,0,9,0);body.Children.Add(glyph);
-        var text=Label(ShortName(t.Current),12,"TextBrush");text.MaxWidth=106;text.TextTrimming=TextTrimming.CharacterEllipsis;body.Children.Add(text);open.Content=body;open.ToolTip=t.Current??"主页";grid.Children.Add(open);
+        var glyph=Label(tab.Current==null?"\uE80F":"\uE8B7",14,"Accent");glyph.FontFamily=new System.Windows.Media.FontFamily("Segoe MDL2 Assets");glyph.Margin=new Thickness(0,0,9,0);body.Children.Add(glyph);
+        var text=Label(ShortName(tab.Current),12,"TextBrush");text.MaxWidth=106;text.TextTrimming=TextTrimming.CharacterEllipsis;body.Children.Add(text);open.Content=body;open.ToolTip=tab.Current??"主页";grid.Children.Add(open);
         var close=Button("\uE8BB",delegate{CloseTab(tab);});close.FontFamily=new System.Windows.Media.FontFamily("Segoe MDL2 Assets");close.FontSize=9;close.Padding=new Thickness(0);close.ToolTip="关闭标签页";Grid.SetColumn(close,1);grid.Children.Add(close);border.Child=grid;border.MouseDown+=delegate(object s,System.Windows.Input.MouseButtonEventArgs e){if(e.ChangedButton==System.Windows.Input.MouseButton.Middle){CloseTab(tab);e.Handled=true;}};border.Loaded+=delegate{if(tab==active)border.BringIntoView();};strip.Children.Add(border);}    
      }
     /// <summary>
