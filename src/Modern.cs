@@ -36,27 +36,27 @@ namespace ExplorerColumns
             Action<bool, string> check = fixture.Check;
             DragDropEffects allowed = DragDropEffects.Copy | DragDropEffects.Move;
             DragDropKeyStates keys = DragDropKeyStates.None;
-            check(FileDropRules.Effect(new string[1] { "C:\\source\\file.txt" }, "C:\\target", keys, allowed) == DragDropEffects.Move, "same-drive default is move");
-            check(FileDropRules.Effect(new string[1] { "C:\\source\\file.txt" }, "D:\\target", keys, allowed) == DragDropEffects.Copy, "cross-drive default is copy");
-            check(FileDropRules.Effect(new string[1] { first }, target, DragDropKeyStates.ControlKey, allowed) == DragDropEffects.Copy, "Ctrl forces copy");
-            check(FileDropRules.Effect(new string[1] { "C:\\file.txt" }, "D:\\target", DragDropKeyStates.ShiftKey, allowed) == DragDropEffects.Move, "Shift forces move across drives");
+            check(FileDropRules.Effect(new[] { "C:\\source\\file.txt" }, "C:\\target", keys, allowed) == DragDropEffects.Move, "same-drive default is move");
+            check(FileDropRules.Effect(new[] { "C:\\source\\file.txt" }, "D:\\target", keys, allowed) == DragDropEffects.Copy, "cross-drive default is copy");
+            check(FileDropRules.Effect(new[] { first }, target, DragDropKeyStates.ControlKey, allowed) == DragDropEffects.Copy, "Ctrl forces copy");
+            check(FileDropRules.Effect(new[] { "C:\\file.txt" }, "D:\\target", DragDropKeyStates.ShiftKey, allowed) == DragDropEffects.Move, "Shift forces move across drives");
             // Shift asks for a move, but the source only allows Copy, so the result must be None
             // rather than a forced copy.
-            check(FileDropRules.Effect(new string[1] { first }, target, DragDropKeyStates.ShiftKey, DragDropEffects.Copy) == DragDropEffects.None, "source effect restrictions respected");
-            check(FileDropRules.Effect(new string[1] { fixture.source }, nested, keys, allowed) == DragDropEffects.None && FileDropRules.Effect(new string[1] { fixture.source }, fixture.source, keys, allowed) == DragDropEffects.None, "self and descendant drops rejected");
+            check(FileDropRules.Effect(new[] { first }, target, DragDropKeyStates.ShiftKey, DragDropEffects.Copy) == DragDropEffects.None, "source effect restrictions respected");
+            check(FileDropRules.Effect(new[] { fixture.source }, nested, keys, allowed) == DragDropEffects.None && FileDropRules.Effect(new[] { fixture.source }, fixture.source, keys, allowed) == DragDropEffects.None, "self and descendant drops rejected");
             // Dropping a file into its own folder does nothing as a move, but Ctrl makes it a copy
             // into the same place.
-            check(FileDropRules.Effect(new string[1] { first }, fixture.source, keys, allowed) == DragDropEffects.None && FileDropRules.Effect(new string[1] { first }, fixture.source, DragDropKeyStates.ControlKey, allowed) == DragDropEffects.Copy, "same-folder move is no-op while Ctrl copy is allowed");
+            check(FileDropRules.Effect(new[] { first }, fixture.source, keys, allowed) == DragDropEffects.None && FileDropRules.Effect(new[] { first }, fixture.source, DragDropKeyStates.ControlKey, allowed) == DragDropEffects.Copy, "same-folder move is no-op while Ctrl copy is allowed");
             // The upper-cased copy of the source collapses with the original, and first sits
             // inside the source, so the three paths reduce to one.
-            check(FileDropRules.Normalize(new string[3] { fixture.source, first, fixture.source.ToUpperInvariant() }).Length == 1, "duplicate and nested sources collapsed");
+            check(FileDropRules.Normalize(new[] { fixture.source, first, fixture.source.ToUpperInvariant() }).Length == 1, "duplicate and nested sources collapsed");
             ApplyTheme("light");
             await Start(root);
 
-            DataObject data = FileDragData(new string[3] { first, second, nested });
+            DataObject data = FileDragData(new[] { first, second, nested });
             check(data.GetDataPresent(DataFormats.FileDrop) && IncomingFiles(data).Length == 3, "drag payload interoperates with Windows file-drop format");
             check(FolderDropPaths(data).Length == 1 && FolderDropPaths(data)[0] == nested, "folder pin drag format remains available");
-            foreach (int mode in new int[4] { 0, 1, 2, 3 })
+            foreach (int mode in new[] { 0, 1, 2, 3 })
             {
                 SetViewMode(mode);
                 check(active.Columns.Last().View.AllowDrop && active.Columns.Last().List.AllowDrop, "drop targets enabled in view " + mode);
@@ -72,20 +72,20 @@ namespace ExplorerColumns
             UIElement hit;
             string itemTarget = FileDropTarget(column, column.List.ItemContainerGenerator.ContainerFromItem(folderRow), out hit);
             check(itemTarget == fixture.source && FileDropTarget(column, column.List, out hit) == root, "folder item and background resolve distinct destinations");
-            check(ExecuteFileDrop(new string[2] { first, second }, target, DragDropEffects.Copy), "native multi-file copy completes");
+            check(ExecuteFileDrop(new[] { first, second }, target, DragDropEffects.Copy), "native multi-file copy completes");
             check(File.Exists(first) && File.ReadAllText(Path.Combine(target, "第一份.txt")) == "drag-copy-content" && File.ReadAllText(Path.Combine(target, "第二份.txt")) == "drag-move-content", "copy preserves source and destination bytes");
-            check(ExecuteFileDrop(new string[1] { nested }, target, DragDropEffects.Move), "native folder move completes");
+            check(ExecuteFileDrop(new[] { nested }, target, DragDropEffects.Move), "native folder move completes");
             check(!Directory.Exists(nested) && File.ReadAllText(Path.Combine(target, "子文件夹", "附件.txt")) == "nested-content", "folder move preserves nested file content");
             // The source now holds first, second and the new copy, since nested was moved out.
             // That makes three .txt files only if the copy got a new name instead of overwriting.
-            check(ExecuteFileDrop(new string[1] { first }, fixture.source, DragDropEffects.Copy) && Directory.GetFiles(fixture.source, "*.txt").Length == 3, "same-folder Ctrl copy creates a separate file without overwriting");
+            check(ExecuteFileDrop(new[] { first }, fixture.source, DragDropEffects.Copy) && Directory.GetFiles(fixture.source, "*.txt").Length == 3, "same-folder Ctrl copy creates a separate file without overwriting");
 
             bool rejected = false;
             try
             {
                 // target contains the folder that was just moved in, so this destination lies
                 // inside the dragged source.
-                FileDropRules.Validate(new string[1] { target }, Path.Combine(target, "子文件夹"));
+                FileDropRules.Validate(new[] { target }, Path.Combine(target, "子文件夹"));
             }
             catch (IOException)
             {
@@ -101,7 +101,7 @@ namespace ExplorerColumns
                 rejected = false;
                 try
                 {
-                    FileDropRules.Validate(new string[1] { fixture.output }, junction);
+                    FileDropRules.Validate(new[] { fixture.output }, junction);
                 }
                 catch (IOException)
                 {
@@ -123,7 +123,7 @@ namespace ExplorerColumns
             await Go(active, displayed, false);
             // The folder being moved is the one the active tab is showing, so the refresh below
             // has to leave a path that no longer exists.
-            check(ExecuteFileDrop(new string[1] { displayed }, target, DragDropEffects.Move), "move of displayed folder completes");
+            check(ExecuteFileDrop(new[] { displayed }, target, DragDropEffects.Move), "move of displayed folder completes");
             await RefreshTransferTabs();
             // The tab falls back to root, the nearest parent that still exists.
             check(Same(active.Current, root), "moving displayed folder recovers to existing parent");
