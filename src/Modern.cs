@@ -169,7 +169,7 @@ namespace ExplorerColumns
         {
             // A self-test needs a known mode flag and an output folder in the second argument. Any
             // other arguments mean a normal start, with args[0] used as the start path.
-            string verification = ((args.Length > 1 && ((args[0] == "--verify-modern") || args[0] == "--verify-pins" || args[0] == "--verify-branding" || args[0] == "--verify-address" || args[0] == "--verify-menu-theme" || args[0] == "--verify-views" || args[0] == "--verify-folder-preview" || args[0] == "--verify-drag-drop" || args[0] == "--verify-selection" || args[0] == "--verify-icons")) ? args[1] : null);
+            string verification = args.Length > 1 && (args[0] == "--verify-modern" || args[0] == "--verify-pins" || args[0] == "--verify-branding" || args[0] == "--verify-address" || args[0] == "--verify-menu-theme" || args[0] == "--verify-views" || args[0] == "--verify-folder-preview" || args[0] == "--verify-drag-drop" || args[0] == "--verify-selection" || args[0] == "--verify-icons") ? args[1] : null;
             try
             {
                 if (verification != null)

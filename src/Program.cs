@@ -39,12 +39,11 @@ namespace ExplorerColumns
             Application.SetCompatibleTextRenderingDefault(false);
             // Unhandled UI-thread exceptions are shown as a message box instead of ending the
             // process.
-            Application.ThreadException += new ThreadExceptionEventHandler(
-                delegate(object sender, ThreadExceptionEventArgs e)
-                {
-                    MessageBox.Show(e.Exception.Message, "分栏文件管理",
-                        MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                });
+            Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e)
+            {
+                MessageBox.Show(e.Exception.Message, "分栏文件管理",
+                    MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            };
             try
             {
                 Application.Run(new MainView(start, verify));
