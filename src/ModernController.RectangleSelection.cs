@@ -4,7 +4,7 @@ namespace ExplorerColumns{sealed partial class ModernController{
 /// Box selection over a tab's columns, also from the empty area right of the last column: it starts
 /// past the drag threshold, Ctrl or Shift add to the selection, and the list scrolls near its edges.
 /// </summary>
-private sealed partial class RectangleSelection{
+private sealed class RectangleSelection{
 readonly ModernController controller;readonly BrowserTab tab;
 ModernColumn column;ScrollViewer scroll;AdornerLayer layer;SelectionRectangle rectangle;
 readonly System.Windows.Threading.DispatcherTimer timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(45)};
@@ -14,8 +14,6 @@ readonly Action<bool>finish;readonly Action update;
 internal RectangleSelection(ModernController controller,BrowserTab tab){this.controller=controller;this.tab=tab;finish=EndSelection;update=UpdateSelection;
 tab.Scroll.PreviewMouseLeftButtonDown+=OnMouseDown;tab.Scroll.PreviewMouseMove+=OnMouseMove;tab.Scroll.PreviewMouseLeftButtonUp+=OnMouseUp;tab.Scroll.PreviewKeyDown+=OnKeyDown;
 tab.Scroll.LostMouseCapture+=OnLostCapture;tab.Scroll.Unloaded+=OnUnloaded;timer.Tick+=OnTick;}
-}
-private sealed partial class RectangleSelection{
 /// <summary>
 /// The ending flag stops re-entry, since releasing mouse capture raises LostMouseCapture, which
 /// would call finish again.
