@@ -26,7 +26,7 @@ namespace ExplorerColumns {
         log.Add("PASS: " + name); File.WriteAllLines(Path.Combine(output, "views-result.txt"), log);
       }; await Start(null);
       assert.Invoke(iconKeys.All(key => LibraryIcon(key) != null), "all 17 vector library icons load and scale");
-      assert.Invoke(places.Select(y => DefaultPlaceIcon(y.Value)).Distinct().Count() == 7, "seven known folders have distinct default icons");
+      assert.Invoke(places.Select(place => DefaultPlaceIcon(place.Value)).Distinct().Count() == 7, "seven known folders have distinct default icons");
       // A place counts as synchronized only if its sidebar button (tagged with its path) and its
       // home card show the very same ImageSource instance that PlaceIcon returns; equal pixels in
       // separate objects fail.
