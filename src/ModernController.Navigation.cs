@@ -69,7 +69,7 @@ internal sealed partial class ModernController
             path = Path.GetFullPath(path);
             if (!Directory.Exists(path)) throw new DirectoryNotFoundException("文件夹不存在或暂时无法访问：\n" + path);
         }
-        // remember controls whether the tab's current location is recorded in history before moving.
+        // remember says whether the tab's current location is recorded in history before moving.
         if (remember) Remember(t);
         await Restore(t, new Location { Root = path, Current = path });
     }
